@@ -1,0 +1,66 @@
+using TorviRo.Common.Configuration;
+using TorviRo.Common.Ipc;
+
+namespace TorviRo.UI.Services;
+
+internal sealed class BlockedAppAllowance
+{
+    private readonly Func<Task<GuardConfig>> _getConfig;
+    private readonly Func<long, IReadOnlyDictionary<string, System.Text.Json.JsonElement>, string, Task<ApplyConfigSectionsResponse>> _apply;
+    private readonly Func<bool, Task<string?>> _getSession;
+
+    public BlockedAppAllowance(
+        Func<Task<GuardConfig>> getConfig,
+        Func<long, IReadOnlyDictionary<string, System.Text.Json.JsonElement>, string, Task<ApplyConfigSectionsResponse>> apply,
+        Func<bool, Task<string?>> getSession)
+    {
+        _getConfig = getConfig;
+        _apply = apply;
+        _getSession = getSession;
+    }
+
+    public async Task<ApplyConfigSectionsResponse?> AllowAsync(string exeName, string category, DateTimeOffset? expiresAtUtc)
+    {
+        // With no session, nothing is written and null is returned.
+        var session = await _getSession(false).ConfigureAwait(true);
+        if (session is null) return null;
+        var snapshot = await _getConfig().ConfigureAwait(true);
+        var refreshedSession = false;
+        var conflicts = 0;
+        ApplyConfigSectionsResponse response;
+        while (true)
+        {
+            // Drops every existing rule for this exe, ignoring case, so exactly one rule remains
+            // for it: the new allow rule, placed last.
+            var rules = snapshot.AppRules.Where(rule => !string.Equals(rule.Match, exeName, StringComparison.OrdinalIgnoreCase))
+                .Append(new AppRule { Match = exeName, Category = category, Action = RuleAction.Allow, ExpiresAtUtc = expiresAtUtc })
+                .ToList();
+            var sections = new Dictionary<string, System.Text.Json.JsonElement>
+            {
+                ["appRules"] = System.Text.Json.JsonSerializer.SerializeToElement(rules, SectionPatcher.SerializerOptions),
+            };
+            response = await _apply(snapshot.Revision, sections, session).ConfigureAwait(true);
+            // The session is refreshed only once; a second ERR_LOCKED is returned as is.
+            if (response.Status == "ERR_LOCKED" && !refreshedSession)
+            {
+                refreshedSession = true;
+                session = await _getSession(true).ConfigureAwait(true);
+                if (session is null) return null;
+                // Settings are reread so the rules are rebuilt from current data.
+                snapshot = await _getConfig().ConfigureAwait(true);
+                continue;
+            }
+            if (response.Status == "ERR_CONFLICT")
+            {
+                conflicts++;
+                // The third conflict ends the loop, and that last ERR_CONFLICT response is
+                // returned.
+                if (conflicts >= 3) break;
+                snapshot = response.CurrentSnapshot ?? await _getConfig().ConfigureAwait(true);
+                continue;
+            }
+            return response;
+        }
+        return response;
+    }
+}

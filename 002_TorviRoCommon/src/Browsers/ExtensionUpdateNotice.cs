@@ -1,0 +1,4 @@
+namespace TorviRo.Common.Browsers
+{
+    public sealed record ExtensionUpdateNotice(string ProcessName, string Text);
+}

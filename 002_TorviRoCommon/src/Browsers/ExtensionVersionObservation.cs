@@ -1,0 +1,4 @@
+namespace TorviRo.Common.Browsers
+{
+    public sealed record ExtensionVersionObservation(string ProcessName, bool IsInstalled, string Version);
+}

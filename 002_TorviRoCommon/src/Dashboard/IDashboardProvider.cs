@@ -1,0 +1,10 @@
+namespace TorviRo.Common.Dashboard;
+
+using System;
+
+/// <summary>Supplies the pipeline-live dashboard snapshot (IPC <c>GetDashboard</c>).</summary>
+public interface IDashboardProvider
+{
+    /// <summary>Returns the live dashboard snapshot for <paramref name="localDate"/>.</summary>
+    DashboardSnapshot GetDashboard(DateOnly localDate);
+}

@@ -1,0 +1,8 @@
+namespace TorviRo.Common.PrivafenId;
+
+public interface IDeviceIdentityStore
+{
+    string GetOrCreateDeviceId();
+
+    void Clear();
+}

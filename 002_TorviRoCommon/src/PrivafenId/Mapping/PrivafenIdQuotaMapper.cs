@@ -1,0 +1,3 @@
+using TorviRo.Common.PrivafenId.Mapping;
+
+namespace TorviRo.Common.PrivafenId.Mapping;

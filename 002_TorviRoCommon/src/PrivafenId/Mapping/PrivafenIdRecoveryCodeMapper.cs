@@ -1,0 +1,3 @@
+using TorviRo.Common.Security;
+
+namespace TorviRo.Common.PrivafenId.Mapping;

@@ -1,0 +1,7 @@
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using System.Collections.Concurrent;
+
+namespace TorviRo.Common.PrivafenId;

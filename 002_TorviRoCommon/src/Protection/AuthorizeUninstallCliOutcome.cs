@@ -1,0 +1,7 @@
+namespace TorviRo.Common.Protection;
+
+public enum AuthorizeUninstallCliOutcome
+{
+    Allow = 0,
+    Deny = 1,
+}

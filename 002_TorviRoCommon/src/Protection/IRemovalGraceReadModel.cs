@@ -1,0 +1,6 @@
+namespace TorviRo.Common.Protection;
+
+public interface IRemovalGraceReadModel
+{
+    RemovalGraceView GetView();
+}

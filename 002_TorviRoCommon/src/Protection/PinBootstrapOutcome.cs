@@ -1,0 +1,7 @@
+namespace TorviRo.Common.Protection;
+
+public enum PinBootstrapOutcome
+{
+    Allow = 0,
+    Deny = 1
+}

@@ -1,0 +1,8 @@
+namespace TorviRo.Common.Protection;
+
+public enum RemovalGracePhase
+{
+    None = 0,
+    Running = 1,
+    StoodDown = 2
+}

@@ -1,0 +1,3 @@
+using Microsoft.Extensions.Logging;
+
+namespace TorviRo.Common.SafeInternet;

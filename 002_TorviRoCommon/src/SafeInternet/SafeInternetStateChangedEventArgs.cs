@@ -1,0 +1,1 @@
+namespace TorviRo.Common.SafeInternet;

@@ -1,0 +1,8 @@
+namespace TorviRo.Common.Security;
+
+public interface IPinLockoutStore
+{
+    PinLockoutState LoadPinLockout();
+
+    void SavePinLockout(PinLockoutState state);
+}

@@ -1,0 +1,7 @@
+namespace TorviRo.Common.Security;
+
+public enum PinSessionScope
+{
+    Full = 0,
+    Recovery = 1
+}

@@ -1,0 +1,10 @@
+using System.Text.Json;
+using TorviRo.Common.PrivafenId.Mapping;
+using TorviRo.Common.Models;
+
+namespace TorviRo.Common.Sync;
+
+public static class OutboxPolicy
+{
+    public const int ParkAfterAttempts = 5;
+}

@@ -1,0 +1,14 @@
+namespace TorviRo.Common.Sync;
+
+public enum SyncAccountStatus
+{
+    NotSignedIn = 0,
+    SigningIn,
+    Synced,
+    Syncing,
+    Offline,
+    Error,
+    SignedIn,
+    Unbound,
+    SupervisionRevoked,
+}
