@@ -7,5 +7,8 @@ public enum ProtectionMode
     BlockSelected,
 
     /// <summary>Default closed - everything is blocked unless explicitly allowed.</summary>
-    AllowListOnly
+    AllowListOnly,
+
+    /// <summary>No apps or sites are blocked by mode; rules and limits still apply.</summary>
+    Off
 }

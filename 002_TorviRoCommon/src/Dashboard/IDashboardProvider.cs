@@ -6,5 +6,5 @@ using System;
 public interface IDashboardProvider
 {
     /// <summary>Returns the live dashboard snapshot for <paramref name="localDate"/>.</summary>
-    DashboardSnapshot GetDashboard(DateOnly localDate);
+    TorviRo.Common.Ipc.GetDashboardResponse GetDashboard(DateOnly localDate);
 }

@@ -9,7 +9,7 @@ public interface IDiagnosticsSink
     /// Lets a caller check whether a request id is already held before accepting it again.
     /// </summary>
     bool Knows(string id);
-    CommandAck Accept(DiagnosticsRequest request);
+    CommandAck? Accept(DiagnosticsRequest request);
 }
 
 /// <summary>Source of command acks not yet delivered.</summary>

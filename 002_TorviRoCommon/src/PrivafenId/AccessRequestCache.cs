@@ -1,18 +1,6 @@
 namespace TorviRo.Common.PrivafenId;
 
 // The site-access queue for one claimed device, held in memory only.
-public interface IAccessRequestCache
-{
-    DateTimeOffset? LastRefreshUtc(string deviceRecordId);
-
-    bool HasPending(string deviceRecordId);
-
-    void Replace(string deviceRecordId, IReadOnlyList<FleetAccessRequest> requests, DateTimeOffset now);
-
-    void Upsert(string deviceRecordId, FleetAccessRequest request);
-    IReadOnlyList<FleetAccessRequest> Snapshot(string deviceRecordId);
-}
-
 public sealed class InMemoryAccessRequestCache : IAccessRequestCache
 {
     public const int MaxRequests = 100;

@@ -101,6 +101,33 @@ public static class RecoveryCodeAlphabet
             normalized.AsSpan(CodeLength / 2));
     }
 
+    /// <summary>
+    /// The 40 bits of <see cref="EncodedByteCount" /> bytes, most significant first, as
+    /// <see cref="CodeLength" /> symbols of 5 bits each.
+    /// </summary>
+    public static string Encode(ReadOnlySpan<byte> bytes)
+    {
+        if (bytes.Length != EncodedByteCount)
+        {
+            throw new ArgumentException($"Expected {EncodedByteCount} bytes, got {bytes.Length}.", nameof(bytes));
+        }
+
+        ulong bits = 0;
+        foreach (byte b in bytes)
+        {
+            bits = (bits << 8) | b;
+        }
+
+        Span<char> chars = stackalloc char[CodeLength];
+        for (int i = CodeLength - 1; i >= 0; i--)
+        {
+            chars[i] = Symbols[(int)(bits & 31)];
+            bits >>= 5;
+        }
+
+        return new string(chars);
+    }
+
     private static int CountKept(string input)
     {
         int kept = 0;

@@ -122,8 +122,8 @@ public sealed class RecoveryCodeStore : IRecoveryCodeStore
             {
                 PendingSetVersion = pendingSetVersion,
                 GeneratedAtUtc = generatedAtUtc,
+                Codes = [.. active, .. pending],
             };
-            updated.Codes = [.. active, .. pending];
 
             WriteUnlocked(updated);
         }
@@ -152,13 +152,16 @@ public sealed class RecoveryCodeStore : IRecoveryCodeStore
                 return document.PendingSetVersion is null && document.ShownSetVersion == setVersion;
             }
 
-            var updated = document with { ShownSetVersion = setVersion };
-            updated.PendingSetVersion = null;
-            updated.ConfirmedAtUtc = confirmedAtUtc;
-            updated.Codes = document.Codes
-                .Where(c => c.State == RecoveryCodeState.Pending)
-                .Select(c => c with { State = RecoveryCodeState.Active })
-                .ToList();
+            var updated = document with
+            {
+                ShownSetVersion = setVersion,
+                PendingSetVersion = null,
+                ConfirmedAtUtc = confirmedAtUtc,
+                Codes = document.Codes
+                    .Where(c => c.State == RecoveryCodeState.Pending)
+                    .Select(c => c with { State = RecoveryCodeState.Active })
+                    .ToList(),
+            };
 
             WriteUnlocked(updated);
             return true;

@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
 using TorviRo.Common.PrivafenId;
 using TorviRo.Common.PrivafenId.Mapping;
-using TorviRo.Common.Models;
 
 namespace TorviRo.Common.Sync;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using TorviRo.Common.PrivafenId.Mapping;
-using TorviRo.Common.Models;
 
 namespace TorviRo.Common.Sync;
 

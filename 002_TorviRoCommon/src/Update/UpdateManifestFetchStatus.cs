@@ -1,4 +1,3 @@
-using TorviRo.Common.Models;
 
 namespace TorviRo.Common.Update;
 

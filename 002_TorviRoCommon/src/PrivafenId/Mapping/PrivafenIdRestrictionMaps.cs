@@ -1,5 +1,4 @@
 using TorviRo.Common.PrivafenId.Mapping;
-using TorviRo.Common.Models;
 
 namespace TorviRo.Common.PrivafenId.Mapping;
 
