@@ -109,7 +109,7 @@ public partial class LimitWarningToast : Window
         try
         {
             var response = await _client.GrantLimitExtensionAsync(
-                _target, _isCategory, extraMinutes, perDevice: false, unlockToken: token).ConfigureAwait(true);
+                _target, _isCategory, extraMinutes, unlimitedToday: false, unlockToken: token).ConfigureAwait(true);
 
             // On success the flag stays set and the main timer stays stopped, so only the
             // two-second confirmation timer closes the window.

@@ -88,13 +88,13 @@ public partial class OnboardingWindow : Window
     private bool RequiredForSetup => !_machine.IsPrivafenIdOnly;
 
     private void OnPrivafenIdModeDedicatedClick(object sender, RoutedEventArgs e)
-        => ChoosePrivafenIdMode(PrivafenIdDeviceMode.ChildDevice);
+        => ChoosePrivafenIdMode(PrivafenIdDeviceMode.DedicatedChild);
 
     private void OnPrivafenIdModeSharedClick(object sender, RoutedEventArgs e)
-        => ChoosePrivafenIdMode(PrivafenIdDeviceMode.SharedOrParentDevice);
+        => ChoosePrivafenIdMode(PrivafenIdDeviceMode.Shared);
 
     private void OnPrivafenIdModeFleetClick(object sender, RoutedEventArgs e)
-        => ChoosePrivafenIdMode(PrivafenIdDeviceMode.LocalUsersGroupPolicy);
+        => ChoosePrivafenIdMode(PrivafenIdDeviceMode.Fleet);
 
     private void ChoosePrivafenIdMode(PrivafenIdDeviceMode mode)
     {
@@ -129,9 +129,9 @@ public partial class OnboardingWindow : Window
     {
         PrivafenIdDeviceMode? mode = _machine.PrivafenIdMode;
         // At most one role button carries the "Selected" tag. With no role chosen, none does.
-        PrivafenIdModeDedicatedButton.Tag = mode == PrivafenIdDeviceMode.ChildDevice ? "Selected" : null;
-        PrivafenIdModeSharedButton.Tag = mode == PrivafenIdDeviceMode.SharedOrParentDevice ? "Selected" : null;
-        PrivafenIdModeFleetButton.Tag = mode == PrivafenIdDeviceMode.LocalUsersGroupPolicy ? "Selected" : null;
+        PrivafenIdModeDedicatedButton.Tag = mode == PrivafenIdDeviceMode.DedicatedChild ? "Selected" : null;
+        PrivafenIdModeSharedButton.Tag = mode == PrivafenIdDeviceMode.Shared ? "Selected" : null;
+        PrivafenIdModeFleetButton.Tag = mode == PrivafenIdDeviceMode.Fleet ? "Selected" : null;
 
         bool locked = _machine.PrivafenIdPaired;
         PrivafenIdModeDedicatedButton.IsEnabled = !locked;
@@ -178,7 +178,7 @@ public partial class OnboardingWindow : Window
 
         PrivafenIdDeviceMode? mode = _machine.PrivafenIdMode;
         bool paired = _machine.PrivafenIdPaired;
-        bool fleet = mode == PrivafenIdDeviceMode.LocalUsersGroupPolicy;
+        bool fleet = mode == PrivafenIdDeviceMode.Fleet;
         // The code view and the details form rule each other out by whether a code exists. Fleet
         // never gets either. With no role chosen, only the recap shows.
         bool awaitingCode = !paired && !fleet && _privafenIdCode is not null;
@@ -186,14 +186,14 @@ public partial class OnboardingWindow : Window
 
         // A compact, read-only recap of the role chosen on the device step.
         PrivafenIdWizardModeSummary.Text = mode switch {
-            PrivafenIdDeviceMode.ChildDevice => "Only your child uses this computer.",
-            PrivafenIdDeviceMode.SharedOrParentDevice => "You and your child both use this computer.",
-            PrivafenIdDeviceMode.LocalUsersGroupPolicy => "A school or organization manages this computer.",
+            PrivafenIdDeviceMode.DedicatedChild => "Only your child uses this computer.",
+            PrivafenIdDeviceMode.Shared => "You and your child both use this computer.",
+            PrivafenIdDeviceMode.Fleet => "A school or organization manages this computer.",
             _ => "Choose who uses this computer first."
         };
         PrivafenIdWizardModeGlyph.Text = mode switch {
-            PrivafenIdDeviceMode.SharedOrParentDevice => "\uE716",
-            PrivafenIdDeviceMode.LocalUsersGroupPolicy => "\uE821",
+            PrivafenIdDeviceMode.Shared => "\uE716",
+            PrivafenIdDeviceMode.Fleet => "\uE821",
             _ => "\uE77B"
         };
         PrivafenIdWizardChangeModeButton.Visibility = _machine.PrivafenIdPaired ? Visibility.Collapsed : Visibility.Visible;
@@ -225,9 +225,9 @@ public partial class OnboardingWindow : Window
                 ? Environment.MachineName
                 : _machine.PrivafenIdDeviceName;
             PrivafenIdWizardPairedDetail.Text = mode switch {
-                PrivafenIdDeviceMode.SharedOrParentDevice =>
+                PrivafenIdDeviceMode.Shared =>
                     $"Your Privafen ID is now linked to this computer ({deviceName}).",
-                PrivafenIdDeviceMode.LocalUsersGroupPolicy =>
+                PrivafenIdDeviceMode.Fleet =>
                     $"This computer ({deviceName}) has joined " +
                     $"{(string.IsNullOrWhiteSpace(_machine.PrivafenIdChildName) ? "your organization" : _machine.PrivafenIdChildName)}. Its rules will be added once setup finishes.",
                 _ => (string.IsNullOrWhiteSpace(_machine.PrivafenIdChildName)
@@ -240,7 +240,7 @@ public partial class OnboardingWindow : Window
         }
 
         if (child) {
-            bool childMode = mode == PrivafenIdDeviceMode.ChildDevice;
+            bool childMode = mode == PrivafenIdDeviceMode.DedicatedChild;
             PrivafenIdWizardChildSection.Visibility = childMode ? Visibility.Visible : Visibility.Collapsed;
             // Details lock while a request runs, so what was sent matches what is on screen.
             SetPrivafenIdDetailsEnabled(!_privafenIdBusy);
@@ -275,7 +275,7 @@ public partial class OnboardingWindow : Window
     {
         // Name and PIN are required only for a child's own device. The other roles need just a
         // device name.
-        if (_machine.PrivafenIdMode == PrivafenIdDeviceMode.ChildDevice) {
+        if (_machine.PrivafenIdMode == PrivafenIdDeviceMode.DedicatedChild) {
             if (PrivafenIdWizardChildNameBox.Text.Trim().Length == 0) {
                 return "Enter your child's name to continue.";
             }
@@ -379,11 +379,11 @@ public partial class OnboardingWindow : Window
         // These are checked again because the click can arrive before the button's enabled state
         // catches up. Fleet mode never asks for a code here.
         if (_privafenIdBusy || _machine.PrivafenIdMode is not { } mode ||
-            (mode == PrivafenIdDeviceMode.LocalUsersGroupPolicy || DescribeMissingPrivafenIdDetails() != null)) {
+            (mode == PrivafenIdDeviceMode.Fleet || DescribeMissingPrivafenIdDetails() != null)) {
             return;
         }
 
-        bool childMode = mode == PrivafenIdDeviceMode.ChildDevice;
+        bool childMode = mode == PrivafenIdDeviceMode.DedicatedChild;
         // Values are captured before any await, so edits made during the calls don't change what
         // gets sent. Outside child mode, name and PIN go out empty.
         string childName = childMode ? PrivafenIdWizardChildNameBox.Text.Trim() : string.Empty;
@@ -518,7 +518,7 @@ public partial class OnboardingWindow : Window
     /// rather than improvised.
     /// </summary>
     internal static string CodeInstructionFor(PrivafenIdDeviceMode? mode, string? childName = null)
-        => mode == PrivafenIdDeviceMode.SharedOrParentDevice
+        => mode == PrivafenIdDeviceMode.Shared
             ? "Then choose \"Shared / parent device\" — this computer is used by you and your child, so it links to your Privafen ID."
             : "Then choose \"Child device\" — this computer is only for " +
               $"{(string.IsNullOrWhiteSpace(childName) ? "your child" : childName.Trim())}, so it links to {(string.IsNullOrWhiteSpace(childName) ? "your child" : childName.Trim())}'s Privafen ID.";

@@ -103,7 +103,7 @@ namespace TorviRo.UI
         // The detail form's main field — child's name for Dedicated,
         // device's name for Shared.
         private UIElement ChildOrDeviceFocusTarget() =>
-            _mode == PrivafenIdDeviceMode.Dedicated ? ChildNameInput : DeviceNameInput;
+            _mode == PrivafenIdDeviceMode.DedicatedChild ? ChildNameInput : DeviceNameInput;
 
         public bool Success => _result;
 
@@ -159,7 +159,7 @@ namespace TorviRo.UI
         // --- Device-type question (mode-unknown entry only) ----------------
 
         private void OnModeDedicatedClick(object sender, RoutedEventArgs e) =>
-            EnterDetailsState(PrivafenIdDeviceMode.Dedicated);
+            EnterDetailsState(PrivafenIdDeviceMode.DedicatedChild);
 
         private void OnModeSharedClick(object sender, RoutedEventArgs e) =>
             EnterDetailsState(PrivafenIdDeviceMode.Shared);
@@ -180,7 +180,7 @@ namespace TorviRo.UI
 
         private void ApplyModeSpecificCopy(PrivafenIdDeviceMode mode)
         {
-            var isDedicated = mode == PrivafenIdDeviceMode.Dedicated;
+            var isDedicated = mode == PrivafenIdDeviceMode.DedicatedChild;
             ChildNameSection.Visibility = isDedicated ? Visibility.Visible : Visibility.Collapsed;
             LockPinSection.Visibility = isDedicated ? Visibility.Visible : Visibility.Collapsed;
             DetailsIntroText.Text = isDedicated
@@ -198,14 +198,14 @@ namespace TorviRo.UI
         // --- Input validation (detail state) -------------------------------
 
         private bool IsChildNameValid =>
-            _mode != PrivafenIdDeviceMode.Dedicated
+            _mode != PrivafenIdDeviceMode.DedicatedChild
             || ((ReadOnlySpan<char>)ChildNameInput.Text.Trim()).Length is >= 1 and <= MaxNameLength;
 
         private bool IsDeviceNameValid =>
             ((ReadOnlySpan<char>)DeviceNameInput.Text.Trim()).Length is >= 1 and <= MaxNameLength;
 
         private bool IsLockPinValid =>
-            _mode != PrivafenIdDeviceMode.Dedicated
+            _mode != PrivafenIdDeviceMode.DedicatedChild
             || (LockPinRules.IsValid(LockPinInput.Text) && LockPinInput.Text == LockPinConfirmInput.Text);
 
         private void RefreshCanSubmit() =>
@@ -224,13 +224,13 @@ namespace TorviRo.UI
 
             // IsLockPinValid already requires the two PINs to match, so Submit is disabled while
             // they differ. This message is only reached if that guard is bypassed.
-            if (mode == PrivafenIdDeviceMode.Dedicated && LockPinInput.Text != LockPinConfirmInput.Text)
+            if (mode == PrivafenIdDeviceMode.DedicatedChild && LockPinInput.Text != LockPinConfirmInput.Text)
             {
                 ShowError("Those PINs don't match.");
                 return;
             }
 
-            if (mode == PrivafenIdDeviceMode.Dedicated)
+            if (mode == PrivafenIdDeviceMode.DedicatedChild)
             {
                 if (LockPinRules.Describe(LockPinInput.Text) is { } pinError)
                 {
@@ -239,8 +239,8 @@ namespace TorviRo.UI
                 }
             }
 
-            var childName = mode == PrivafenIdDeviceMode.Dedicated ? ChildNameInput.Text.Trim() : string.Empty;
-            var lockPin = mode == PrivafenIdDeviceMode.Dedicated ? LockPinInput.Text : string.Empty;
+            var childName = mode == PrivafenIdDeviceMode.DedicatedChild ? ChildNameInput.Text.Trim() : string.Empty;
+            var lockPin = mode == PrivafenIdDeviceMode.DedicatedChild ? LockPinInput.Text : string.Empty;
             var deviceName = DeviceNameInput.Text.Trim();
 
             SetDetailsBusy(true);

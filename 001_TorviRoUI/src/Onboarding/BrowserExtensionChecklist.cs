@@ -5,18 +5,6 @@ using TorviRo.UI.Services;
 namespace TorviRo.UI.Onboarding;
 
 /// <summary>
-/// A staged child-account creation request: the username and confirmed password, kept
-/// until the parent confirms it.
-/// </summary>
-public sealed record PendingChildAccount(string Username, string Password);
-
-/// <summary>
-/// A staged child-account password reset: the username and the new password, kept until
-/// the reset is applied.
-/// </summary>
-public sealed record PendingPasswordReset(string Username, string NewPassword);
-
-/// <summary>
 /// One row of the checklist: an installed browser we know about, whether it supports our
 /// extension and whether the extension was detected on it.
 /// </summary>

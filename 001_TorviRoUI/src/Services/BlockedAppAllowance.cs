@@ -19,7 +19,7 @@ internal sealed class BlockedAppAllowance
         _getSession = getSession;
     }
 
-    public async Task<ApplyConfigSectionsResponse?> AllowAsync(string exeName, string category, DateTimeOffset? expiresAtUtc)
+    public async Task<ApplyConfigSectionsResponse?> AllowAsync(string exeName, string? category, DateTimeOffset? expiresAtUtc)
     {
         // With no session, nothing is written and null is returned.
         var session = await _getSession(false).ConfigureAwait(true);

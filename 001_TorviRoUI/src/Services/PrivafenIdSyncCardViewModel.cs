@@ -39,10 +39,10 @@ public sealed partial class PrivafenIdSyncCardViewModel
             // An unknown mode yields an empty string, which collapses the owner line.
             return State.Mode switch
             {
-                PrivafenIdDeviceMode.ChildCare => string.IsNullOrEmpty(State.DisplayName)
+                PrivafenIdDeviceMode.DedicatedChild => string.IsNullOrEmpty(State.DisplayName)
                     ? "Set up for: this child"
                     : $"Set up for: {State.DisplayName}",
-                PrivafenIdDeviceMode.LanScope => "Shared between you and your child",
+                PrivafenIdDeviceMode.Shared => "Shared between you and your child",
                 PrivafenIdDeviceMode.Fleet => string.IsNullOrEmpty(State.OrganizationName)
                     ? "Managed by your organization"
                     : $"Managed by {State.OrganizationName}",
@@ -75,8 +75,8 @@ public sealed partial class PrivafenIdSyncCardViewModel
                 return "Checks for policy changes every minute.";
             }
 
-            // The last sync plus the base interval plus half the maximum jitter, e.g. a 15-minute
-            // base and a 4-minute jitter turn a 10:00 sync into about 10:17. Only hours and
+            // The last sync plus the base interval plus half the maximum jitter, e.g. a 5-minute
+            // base and a 1-minute jitter turn a 10:00 sync into about 10:05. Only hours and
             // minutes are shown.
             var nextUtc = last + PrivafenIdPollingSchedule.BaseInterval
                 + TimeSpan.FromTicks(PrivafenIdPollingSchedule.MaxJitter.Ticks / 2);
@@ -95,7 +95,7 @@ public sealed partial class PrivafenIdSyncCardViewModel
         {
             // A parent has approved this PC for delegated writes: show the
             // deadline so nobody assumes the setting is permanent.
-            if (State is { Mode: PrivafenIdDeviceMode.ChildCare, DelegatedWritesUntilUtc: { } until })
+            if (State is { Mode: PrivafenIdDeviceMode.DedicatedChild, DelegatedWritesUntilUtc: { } until })
             {
                 return $"Sending allowed until {until.ToLocalTime():HH:mm} — a parent approved this PC, "
                     + "so rules changed here reach your Privafen ID account too. After that, rules are "
@@ -114,7 +114,7 @@ public sealed partial class PrivafenIdSyncCardViewModel
 
     /// Shown only for a signed-in child device.
     public Visibility ApproveWritesVisibility =>
-        IsSignedIn && State.Mode == PrivafenIdDeviceMode.ChildCare
+        IsSignedIn && State.Mode == PrivafenIdDeviceMode.DedicatedChild
             ? Visibility.Visible
             : Visibility.Collapsed;
 
@@ -128,9 +128,9 @@ public sealed partial class PrivafenIdSyncCardViewModel
     /// </summary>
     private string WriteCapabilityText => State.WriteCapability switch
     {
-        PrivafenIdWriteCapability.Identified => "Syncing both ways — rules set here reach your Privafen ID account, "
+        PrivafenIdWriteCapability.Permitted => "Syncing both ways — rules set here reach your Privafen ID account, "
             + "and rules set on your phone reach this PC.",
-        PrivafenIdWriteCapability.Observed => State.Mode == PrivafenIdDeviceMode.LanScope
+        PrivafenIdWriteCapability.Refused => State.Mode == PrivafenIdDeviceMode.Shared
             ? "Read-only — your own Privafen ID account is supervised by someone else, "
                 + "so this PC can receive rules but can't send any. If that's unexpected, "
                 + "check who supervises your account at accounts.example."
@@ -145,8 +145,8 @@ public sealed partial class PrivafenIdSyncCardViewModel
     /// (receive-only).
     /// </summary>
     public bool IsSupervisedParentReadOnly =>
-        State.WriteCapability == PrivafenIdWriteCapability.Observed
-            && State.Mode == PrivafenIdDeviceMode.LanScope;
+        State.WriteCapability == PrivafenIdWriteCapability.Refused
+            && State.Mode == PrivafenIdDeviceMode.Shared;
 
     public string ActivitySummaryText
     {
@@ -245,4 +245,12 @@ public sealed partial class PrivafenIdSyncCardViewModel
         "PartiallyApplied" => "partly applied",
         _ => "unknown",
     };
+}
+
+public sealed partial class PrivafenIdSyncCardViewModel
+{
+    /// <summary>True while a parent's approval lets this child PC send its changes.</summary>
+    public bool IsSendingOnParentApproval =>
+        State is { Mode: PrivafenIdDeviceMode.DedicatedChild, DelegatedWritesUntilUtc: { } until }
+        && until > DateTimeOffset.UtcNow;
 }

@@ -123,10 +123,10 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
             LastPushOutcome = syncStatus?.LastPushOutcome,
             ErrorMessage = status switch
             {
-                SyncAccountStatus.Unreachable => "Couldn't reach Privafen ID on the last attempt. Enforcement continues normally on this PC; sync will retry automatically.",
-                SyncAccountStatus.DeviceNotFound => "Privafen ID doesn't show a device for this PC. If you recently changed accounts or reinstalled, pair again below.",
-                SyncAccountStatus.DeviceRemoved => "This device (or your child) was removed from your Privafen ID account. Enforcement continues normally on this PC using its last known rules; pair again below once the account is set up the way you want.",
-                SyncAccountStatus.Rejected => "Privafen ID refused the last sync request. Enforcement continues normally on this PC; if this keeps happening, try signing out and pairing again.",
+                SyncAccountStatus.Offline => "Couldn't reach Privafen ID on the last attempt. Enforcement continues normally on this PC; sync will retry automatically.",
+                SyncAccountStatus.Unbound => "Privafen ID doesn't show a device for this PC. If you recently changed accounts or reinstalled, pair again below.",
+                SyncAccountStatus.SupervisionRevoked => "This device (or your child) was removed from your Privafen ID account. Enforcement continues normally on this PC using its last known rules; pair again below once the account is set up the way you want.",
+                SyncAccountStatus.Error => "Privafen ID refused the last sync request. Enforcement continues normally on this PC; if this keeps happening, try signing out and pairing again.",
                 _ => null,
             },
         };
@@ -141,7 +141,7 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
         }
 
         // Connecting is shown before the token is requested; every exit path below replaces it.
-        SetState(State with { Status = SyncAccountStatus.Connecting });
+        SetState(State with { Status = SyncAccountStatus.SigningIn });
 
         try
         {
@@ -213,7 +213,7 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
     public async Task SyncNowAsync(CancellationToken cancellationToken)
     {
         // Only NotConnected blocks a manual sync; every other status goes on to ask for a token.
-        if (State.Status == SyncAccountStatus.NotConnected)
+        if (State.Status == SyncAccountStatus.NotSignedIn)
         {
             return;
         }
@@ -228,7 +228,7 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
 
             // Checking is set only after a token exists, so a null token leaves the badge
             // unchanged.
-            SetState(State with { Status = SyncAccountStatus.Checking });
+            SetState(State with { Status = SyncAccountStatus.Syncing });
 
             var response = await _client.SyncNowAsync(token, cancellationToken).ConfigureAwait(true);
             // This is an exact, case-sensitive match on "Ok". Any other status, or a signed-out

@@ -15,3 +15,20 @@ public sealed record RecoveryRedeemAnswer(
     TimeSpan? LockoutRemaining = null,
     string? Token = null,
     DateTimeOffset? ExpiresAtUtc = null);
+
+/// <summary>How a recovery action went.</summary>
+public enum RecoveryActionOutcome
+{
+    Success,
+    Failed,
+    Unreachable,
+}
+
+/// <summary>How a recovery-code redeem went, following <c>RedeemRecoveryCodeResponse</c>'s statuses.</summary>
+public enum RecoveryRedeemOutcome
+{
+    Success,
+    InvalidCode,
+    LockedOut,
+    Unreachable,
+}

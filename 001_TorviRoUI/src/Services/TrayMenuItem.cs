@@ -3,16 +3,16 @@ namespace TorviRo.UI.Services;
 /// <summary>One entry of the tray icon's menu.</summary>
 public sealed class TrayMenuItem
 {
-    public TrayMenuItem(string text, Action onClick, bool enabled = true)
+    public TrayMenuItem(string? text, Action? onClick, bool enabled = true)
     {
         Text = text;
         OnClick = onClick;
         Enabled = enabled;
     }
 
-    public string Text { get; }
+    public string? Text { get; }
 
-    public Action OnClick { get; }
+    public Action? OnClick { get; }
 
     public bool Enabled { get; }
 

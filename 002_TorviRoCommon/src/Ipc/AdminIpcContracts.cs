@@ -1,3 +1,5 @@
+using TorviRo.Common.Accounts;
+
 namespace TorviRo.Common.Ipc;
 
 /// <summary>
@@ -14,24 +16,9 @@ public sealed record GetAuditLogResponse
 /// </summary>
 public sealed record ListUserAccountsRequest;
 
-public sealed record UserAccountResponse
-{
-    public required string Username { get; init; }
-
-    public string? FullName { get; init; }
-
-    public required bool IsAdministrator { get; init; }
-
-    public required bool IsEnabled { get; init; }
-
-    public required bool IsCurrentUser { get; init; }
-
-    public required bool IsBuiltIn { get; init; }
-}
-
 public sealed record ListUserAccountsResponse
 {
-    public required IReadOnlyList<UserAccountResponse> Accounts { get; init; }
+    public required IReadOnlyList<UserAccountInfo> Accounts { get; init; }
 }
 
 public sealed record CreateChildAccountRequest
@@ -50,7 +37,7 @@ public sealed record CreateChildAccountResponse
 
     public string? Error { get; init; }
 
-    public UserAccountResponse? Account { get; init; }
+    public UserAccountInfo? Account { get; init; }
 }
 
 public sealed record DemoteAccountToStandardRequest
