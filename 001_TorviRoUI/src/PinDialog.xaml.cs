@@ -72,7 +72,7 @@ public partial class PinDialog : Window
 
             ShowError(response.LockoutRemaining is { } wait
                 ? $"Too many wrong PINs. Try again in {Math.Ceiling(wait.TotalMinutes)} minute(s)."
-                : $"Wrong PIN. {response.RemainingAttempts} attempt(s) left.");
+                : response.RemainingAttempts is { } left ? $"Wrong PIN. {left} attempt(s) left." : "Wrong PIN.");
         }
         catch
         {
