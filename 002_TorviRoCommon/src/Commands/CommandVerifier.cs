@@ -136,7 +136,7 @@ public sealed class CommandVerifier(
             && System.Text.RegularExpressions.Regex.IsMatch(ticket, "\\A[A-Za-z0-9_-]{16,128}\\z")
             && System.Text.RegularExpressions.Regex.IsMatch(jti, "\\A[A-Za-z0-9_-]{1,64}\\z")
             && maxBytes is > 0
-            && !string.IsNullOrEmpty(uploadUrl);
+            && uploadUrl is not null && Diagnostics.DiagnosticsUploadClient.IsAllowedUrl(uploadUrl, jti);
         if (!valid) { reason = "bad claims"; return null; }
         reason = "ok";
         return new TorviRo.Common.Diagnostics.DiagnosticsRequest(

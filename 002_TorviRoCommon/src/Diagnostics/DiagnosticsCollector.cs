@@ -56,3 +56,12 @@ public sealed class DiagnosticsCollector
         return new DiagnosticsCollection(DiagnosticsSummaryBuilder.Build(facts, _time.GetUtcNow(), results), sections);
     }
 }
+
+/// <summary>One probe's answer: the detail section it uploads and the facts it adds to the summary.</summary>
+public sealed record DiagnosticsSection(JsonNode? Detail, Action<DiagnosticsFacts>? Facts);
+
+/// <summary>A probe under the section name it fills; a null answer leaves the section unsupported.</summary>
+public sealed record NamedProbe(string Name, Func<CancellationToken, Task<DiagnosticsSection?>> Run);
+
+/// <summary>What one collection gathered: the allow-listed summary and the redacted sections by name.</summary>
+public sealed record DiagnosticsCollection(JsonObject Summary, IReadOnlyDictionary<string, JsonNode> Sections);

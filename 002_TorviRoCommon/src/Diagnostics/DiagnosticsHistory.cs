@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json.Nodes;
-using TorviRo.Common.Http;
 
 namespace TorviRo.Common.Diagnostics;
 
@@ -27,7 +26,7 @@ public sealed class DiagnosticsHistoryData
 
     /// <summary>
     /// Last time a check-in attempt reached the server (status was
-    /// <see cref="ApiOutcome.Success"/> — 200 or 204). Null until one happens.
+    /// "Success" — 200 or 204). Null until one happens.
     /// </summary>
     public DateTimeOffset? LastOkUtc { get; set; }
 

@@ -217,7 +217,7 @@ public sealed class FleetPostureReporter : IPostureReporter
             var result = await _client.CheckInAsync(accessToken, uniqueDeviceId, agentVersion, posture, ct, sent).ConfigureAwait(false);
             _history?.RecordCheckIn(result.Outcome.ToString(), result.RestrictionsRev);
 
-            if (result.Outcome == CheckInV2Outcome.Ok)
+            if (result.Outcome == CheckInV2Outcome.Success)
             {
                 // Acks are cleared only after an Ok answer, so a failed or unsupported POST sends
                 // the same acks again next time.
@@ -249,7 +249,7 @@ public sealed class FleetPostureReporter : IPostureReporter
             }
             _log?.Invoke($"Fleet posture check-in v2: {result.Outcome} (posture status {result.PostureStatus ?? "-"}, {result.Commands?.Count ?? 0} command(s))");
 
-            if (result.Outcome is not (CheckInV2Outcome.Ok or CheckInV2Outcome.NotSupported))
+            if (result.Outcome is not (CheckInV2Outcome.Success or CheckInV2Outcome.NotSupported))
             {
                 // Failures raise the backoff step; only Ok or NotSupported reset the count.
                 _nextDue = now + Failure();
@@ -260,7 +260,7 @@ public sealed class FleetPostureReporter : IPostureReporter
 
                 // On success the server's poll hint decides the next check-in. NotSupported gets a much longer,
                 // jittered rest so the cohort spreads.
-                _nextDue = now + (result.Outcome == CheckInV2Outcome.Ok
+                _nextDue = now + (result.Outcome == CheckInV2Outcome.Success
                     ? Poll(result)
                     : NotSupportedBackoff + TimeSpan.FromSeconds(_random.NextDouble() * NotSupportedJitter.TotalSeconds));
             }

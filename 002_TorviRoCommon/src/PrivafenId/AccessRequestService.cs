@@ -42,7 +42,7 @@ public sealed class AccessRequestService : IAccessRequestService
         var result = await _client.CreateAccessRequestAsync(
             session.Token, session.RecordId, _ids.GetOrCreateDeviceId(), input, ct).ConfigureAwait(false);
 
-        if (result.Outcome == PrivafenIdGraphQlOutcome.Ok && result.Request is { } request)
+        if (result.Outcome == PrivafenIdGraphQlOutcome.Success && result.Request is { } request)
         {
             _cache.Upsert(session.RecordId, request);
             _logger?.LogInformation("Site access request sent ({State}).", request.State);

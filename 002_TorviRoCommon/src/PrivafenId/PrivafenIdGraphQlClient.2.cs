@@ -96,12 +96,12 @@ public sealed partial class PrivafenIdGraphQlClient : IPrivafenIdGraphQlClient, 
     }
 
     /// <summary>
-    /// Shared fleet-query transport and mapping: sends the query with the device id and app-name headers,
+    /// Shared fleet-query transport and mapping: sends the query with the device id (when given) and app-name headers,
     /// classifies the HTTP status and GraphQL errors, and returns the first error code alongside the outcome.
     /// </summary>
     private async Task<(PrivafenIdGraphQlOutcome Outcome, TData? Data, string? Message, string? ErrorCode)> SendFleetWithErrorCodeAsync<TData>(
         string accessToken,
-        string uniqueDeviceId,
+        string? uniqueDeviceId,
         string query,
         object? variables,
         bool allowNetworkRetry,
@@ -113,7 +113,8 @@ public sealed partial class PrivafenIdGraphQlClient : IPrivafenIdGraphQlClient, 
             () =>
             {
                 var request = BuildRequest(accessToken, query, variables);
-                request.Headers.TryAddWithoutValidation("X-Device-Id", uniqueDeviceId);
+                if (uniqueDeviceId is not null)
+                    request.Headers.TryAddWithoutValidation("X-Device-Id", uniqueDeviceId);
                 request.Headers.TryAddWithoutValidation("app-name", "privafen-guard");
                 return request;
             }, allowNetworkRetry, ct).ConfigureAwait(false);

@@ -331,7 +331,8 @@ public sealed partial class PrivafenIdGraphQlClient : IPrivafenIdGraphQlClient, 
 
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan RetryBackoff = TimeSpan.FromMilliseconds(250);
-    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web);
+    // Members left null are not sent, so one variables record serves operations that declare fewer variables.
+    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
     // Exact wire shapes for each operation.
     private sealed record CreateAccessRequestVariables
