@@ -11,7 +11,7 @@ namespace TorviRo.Common.Diagnostics;
 /// </summary>
 public sealed class DiagnosticsRedactor
 {
-    public const string Mask = "[redacted]";
+    private const string Mask = "[redacted]";
 
     private static readonly Regex SecretName = new(
         "token|secret|password|passwd|credential|cookie|authorization|apikey|privatekey|^pin$|ticket",
