@@ -7,7 +7,7 @@ namespace TorviRo.Common.Ipc;
 /// </summary>
 public sealed record ApplyConfigSectionsResponse
 {
-    /// <summary>Gets the status of the operation: "Applied", "Conflict", or "Failed".</summary>
+    /// <summary>Gets the status of the operation: "Ok", "ERR_LOCKED", "ERR_CONFLICT" or "ERR_INVALID".</summary>
     public required string Status { get; init; }
 
     /// <summary>Gets the new configuration revision number.</summary>

@@ -25,8 +25,8 @@ public sealed record GrantLimitExtensionRequest
 /// <summary>
 /// Response to <see cref="IpcMethods.GrantLimitExtension"/>.
 /// </summary>
-/// <param name="Status">Service outcome, for example <c>"ok"</c>.</param>
-/// <param name="Error">Detail when <paramref name="Status"/> is not <c>"ok"</c>.</param>
+/// <param name="Status">Service outcome, for example <c>"Ok"</c>.</param>
+/// <param name="Error">Detail when <paramref name="Status"/> is not <c>"Ok"</c>.</param>
 public sealed record GrantLimitExtensionResponse
 {
     /// <summary>Gets the service status.</summary>
