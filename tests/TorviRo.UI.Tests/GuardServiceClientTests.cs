@@ -76,10 +76,10 @@ public class GuardServiceClientTests
         var now = DateTimeOffset.UtcNow;
         var served = ServeOnceAsync(
             IpcEnvelope.Create(IpcMethods.AppBlocked, new AppBlockedNotification { ExeName = "game.exe", DisplayName = "Game", RuleOrigin = "app", BlockedAtUtc = now, WasLimitExceeded = true }),
-            IpcEnvelope.Create(IpcMethods.ShortFormFeedBlocked, new ShortFormFeedBlockedNotification { PlatformId = "youtube" }),
+            IpcEnvelope.Create(IpcMethods.ShortFormFeedBlocked, new ShortFormFeedBlockedNotification { PlatformId = "feed-x" }),
             IpcEnvelope.Create(IpcMethods.PauseRequested, new PauseRequestedNotification { PauseId = "p1", ExeName = "chat.exe", DisplayName = "Chat", DurationSeconds = 10 }),
             IpcEnvelope.Create(IpcMethods.LimitWarning, new LimitWarningNotification { Target = "games", IsCategory = true, RemainingMinutes = 5, DisplayName = "Games" }),
-            IpcEnvelope.Create(IpcMethods.BrowserClosed, new BrowserClosedNotification { DisplayName = "Firefox" }),
+            IpcEnvelope.Create(IpcMethods.BrowserClosed, new BrowserClosedNotification { DisplayName = "Browser X" }),
             IpcEnvelope.Create(IpcMethods.ConfigChanged, new ConfigChangedNotification { Revision = 3, ChangedSections = ["appRules"], Origin = "ui" }));
         var client = new GuardServiceClient(_pipe);
         var seen = new List<string>();
@@ -93,7 +93,7 @@ public class GuardServiceClientTests
         await client.SubscribeAsync(CancellationToken.None);
 
         Assert.Equal(IpcMethods.Subscribe, (await served).Kind);
-        Assert.Equal(["game.exe True True", "youtube", "p1", "games True 5", "Firefox", "3"], seen);
+        Assert.Equal(["game.exe True True", "feed-x", "p1", "games True 5", "Browser X", "3"], seen);
     }
 
     [Fact]
