@@ -137,6 +137,11 @@ public sealed class GuardStub
                 IpcMethods.ApprovePrivafenIdWrites => ApproveWrites(request.BodyAs<ApprovePrivafenIdWritesRequest>().LockPin, live),
                 IpcMethods.PreviewFleetEnrollment => Preview(request.BodyAs<PreviewFleetEnrollmentRequest>().Code, live),
                 IpcMethods.JoinFleet => JoinFleet(request.BodyAs<JoinFleetRequest>().Code, live),
+                IpcMethods.GetRecoveryCodeStatus => new GetRecoveryCodeStatusResponse
+                {
+                    Status = "Ok",
+                    LastMode = _joinedOrg is not null ? RecoveryPaneModes.Fleet : RecoveryPaneModes.Family,
+                },
                 _ => throw new InvalidDataException($"Unknown request kind {request.Kind}."),
             };
             return IpcEnvelope.Create(request.Kind, body);
