@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using TorviRo.Common.Configuration;
 using TorviRo.Common.Ipc;
 using TorviRo.Common.PrivafenId;
+using TorviRo.Common.Protection;
 using TorviRo.Common.Security;
 using static TorviRo.Common.Ipc.GetPrivafenIdPairingStatusResponse;
 
@@ -26,6 +27,7 @@ public sealed class GuardStub
           browser <name>                                    a browser was closed: the extension is missing in it
           approve [name]                                    approves the pending Privafen ID pairing
           org <name>                                        names the organisation fleet enrollment codes belong to
+          grace <none|running|stoodDown>                    sets the removal grace the tray shows
           help                                              this list
         """;
 
@@ -46,6 +48,8 @@ public sealed class GuardStub
     private string? _joinedOrg;
     private DateTimeOffset? _lastSync;
     private DateTimeOffset? _writesUntil;
+    private string _graceState = RemovalGraceStates.None;
+    private DateTimeOffset _graceNoticed;
 
     private static DateTimeOffset Now => DateTimeOffset.UtcNow;
 
@@ -137,6 +141,14 @@ public sealed class GuardStub
                 IpcMethods.ApprovePrivafenIdWrites => ApproveWrites(request.BodyAs<ApprovePrivafenIdWritesRequest>().LockPin, live),
                 IpcMethods.PreviewFleetEnrollment => Preview(request.BodyAs<PreviewFleetEnrollmentRequest>().Code, live),
                 IpcMethods.JoinFleet => JoinFleet(request.BodyAs<JoinFleetRequest>().Code, live),
+                IpcMethods.GetRemovalGraceStatus => new GetRemovalGraceStatusResponse
+                {
+                    State = _graceState,
+                    Mode = _graceState == RemovalGraceStates.None ? null : RemovalGraceModes.Family,
+                    NoticedAtUtc = _graceState == RemovalGraceStates.None ? null : _graceNoticed,
+                    EndsNotBeforeUtc = _graceState == RemovalGraceStates.Running ? _graceNoticed + RemovalGraceOptions.Production.GraceLength : null,
+                    StoodDownSinceUtc = _graceState == RemovalGraceStates.StoodDown ? _graceNoticed + RemovalGraceOptions.Production.GraceLength : null,
+                },
                 IpcMethods.GetRecoveryCodeStatus => new GetRecoveryCodeStatusResponse
                 {
                     Status = "Ok",
@@ -386,6 +398,14 @@ public sealed class GuardStub
                 case "org":
                     lock (_gate) _orgName = Rest(1);
                     return $"Fleet enrollment codes now belong to {_orgName}.";
+                case "grace":
+                    lock (_gate)
+                    {
+                        _graceState = words[1] is RemovalGraceStates.Running or RemovalGraceStates.StoodDown ? words[1] : RemovalGraceStates.None;
+                        _graceNoticed = _graceState == RemovalGraceStates.StoodDown ? Now - RemovalGraceOptions.Production.GraceLength : Now;
+                    }
+
+                    return await PushAsync(IpcMethods.ConfigChanged, new ConfigChangedNotification { Revision = _config.Revision, ChangedSections = [], Origin = ChangeOrigins.System }).ConfigureAwait(false);
                 default:
                     return Help;
             }

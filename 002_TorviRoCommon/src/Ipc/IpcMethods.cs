@@ -35,6 +35,7 @@ public static class IpcMethods
     public const string PreviewFleetEnrollment = "PreviewFleetEnrollment";
     public const string JoinFleet = "JoinFleet";
     public const string GetRecoveryCodeStatus = "GetRecoveryCodeStatus";
+    public const string GetRemovalGraceStatus = "GetRemovalGraceStatus";
 
     public const string AppBlocked = "AppBlocked";
     public const string ShortFormFeedBlocked = "ShortFormFeedBlocked";
