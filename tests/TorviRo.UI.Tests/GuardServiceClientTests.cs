@@ -12,9 +12,9 @@ public class GuardServiceClientTests
     private readonly string _pipe = "torviro-test-" + Guid.NewGuid().ToString("N");
 
     /// <summary>Accepts one connection, reads its request, writes the given answers and hangs up.</summary>
-    private async Task<IpcEnvelope> ServeOnceAsync(params IpcEnvelope[] answers)
+    internal static async Task<IpcEnvelope> ServeOnceAsync(string pipe, params IpcEnvelope[] answers)
     {
-        await using var server = new NamedPipeServerStream(_pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        await using var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         await server.WaitForConnectionAsync();
         using var reader = new StreamReader(server, leaveOpen: true);
         var request = await IpcFraming.ReadAsync(reader);
@@ -29,7 +29,7 @@ public class GuardServiceClientTests
     [Fact]
     public async Task A_call_sends_its_kind_token_and_body_and_returns_the_answer()
     {
-        var served = ServeOnceAsync(IpcEnvelope.Create(IpcMethods.ApplyConfigSections,
+        var served = ServeOnceAsync(_pipe, IpcEnvelope.Create(IpcMethods.ApplyConfigSections,
             new ApplyConfigSectionsResponse { Status = "ERR_CONFLICT", Revision = 8 }));
         var sections = new Dictionary<string, JsonElement> { ["safeInternetEnabled"] = JsonSerializer.SerializeToElement(false) };
 
@@ -46,7 +46,7 @@ public class GuardServiceClientTests
     [Fact]
     public async Task An_error_answer_throws_with_its_code()
     {
-        var served = ServeOnceAsync(IpcEnvelope.Create(IpcMethods.Error, new IpcErrorResponse { Error = "ERR_INVALID", Message = "bad body" }));
+        var served = ServeOnceAsync(_pipe, IpcEnvelope.Create(IpcMethods.Error, new IpcErrorResponse { Error = "ERR_INVALID", Message = "bad body" }));
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new GuardServiceClient(_pipe).GetConfigAsync());
 
@@ -60,7 +60,7 @@ public class GuardServiceClientTests
     [InlineData(PrivafenIdDeviceMode.Fleet, PrivafenIdPairingMode.Fleet)]
     public async Task Pairing_sends_the_wire_mode_of_the_device_mode(PrivafenIdDeviceMode mode, string wireMode)
     {
-        var served = ServeOnceAsync(IpcEnvelope.Create(IpcMethods.BeginPrivafenIdPairing,
+        var served = ServeOnceAsync(_pipe, IpcEnvelope.Create(IpcMethods.BeginPrivafenIdPairing,
             new BeginPrivafenIdPairingResponse { Status = "Ok", Available = true, Code = "123456" }));
 
         var response = await new GuardServiceClient(_pipe).BeginPrivafenIdPairingAsync("t", mode, "Sam", "2468", "PC");
@@ -74,7 +74,7 @@ public class GuardServiceClientTests
     public async Task The_subscription_raises_one_event_per_pushed_kind()
     {
         var now = DateTimeOffset.UtcNow;
-        var served = ServeOnceAsync(
+        var served = ServeOnceAsync(_pipe,
             IpcEnvelope.Create(IpcMethods.AppBlocked, new AppBlockedNotification { ExeName = "game.exe", DisplayName = "Game", RuleOrigin = "app", BlockedAtUtc = now, WasLimitExceeded = true }),
             IpcEnvelope.Create(IpcMethods.ShortFormFeedBlocked, new ShortFormFeedBlockedNotification { PlatformId = "feed-x" }),
             IpcEnvelope.Create(IpcMethods.PauseRequested, new PauseRequestedNotification { PauseId = "p1", ExeName = "chat.exe", DisplayName = "Chat", DurationSeconds = 10 }),
@@ -99,7 +99,7 @@ public class GuardServiceClientTests
     [Fact]
     public async Task The_pause_popup_answers_through_the_client_and_reopens_on_TooEarly()
     {
-        var served = ServeOnceAsync(IpcEnvelope.Create(IpcMethods.AnswerPause, new AnswerPauseResponse { Status = "TooEarly" }));
+        var served = ServeOnceAsync(_pipe, IpcEnvelope.Create(IpcMethods.AnswerPause, new AnswerPauseResponse { Status = "TooEarly" }));
         var client = new GuardServiceClient(_pipe);
         var viewModel = new PauseDialogViewModel(
             new PauseRequestedNotification { PauseId = "p1", ExeName = "chat.exe", DisplayName = "Chat", DurationSeconds = 0 },

@@ -811,6 +811,8 @@ public sealed partial class OnboardingStateMachine
         VpnProxyBypassAcknowledged = false;
         BlockIncompatibleBrowsers = true;
         Mode = ProtectionMode.Off;
+        // The preset's mode is the parent's choice, so a later device-mode change keeps it.
+        _modeDefaulted = false;
         UninstallProtectionEnabled = true;
         // WasSkipped is never reset, so going Back to Welcome keeps the pre-PIN steps hidden; Skip
         // from there reapplies the same preset.

@@ -95,7 +95,7 @@ public sealed partial class PrivafenIdSyncCardViewModel
         {
             // A parent has approved this PC for delegated writes: show the
             // deadline so nobody assumes the setting is permanent.
-            if (State is { Mode: PrivafenIdDeviceMode.DedicatedChild, DelegatedWritesUntilUtc: { } until })
+            if (IsSendingOnParentApproval && State.DelegatedWritesUntilUtc is { } until)
             {
                 return $"Sending allowed until {until.ToLocalTime():HH:mm} — a parent approved this PC, "
                     + "so rules changed here reach your Privafen ID account too. After that, rules are "
