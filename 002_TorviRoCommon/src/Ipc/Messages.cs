@@ -89,8 +89,8 @@ public sealed record GetPrivafenIdAuthStateResponse
     public required bool PairingAvailable { get; init; }
 
     /// <summary>
-    /// Policy <c>kind</c> ("deviceGroup" | "cloudParent"); null when the policy is
-    /// unknown.
+    /// The device mode, a <see cref="PrivafenId.PrivafenIdDeviceMode"/> name (the UI parses it so);
+    /// null when the policy is unknown.
     /// </summary>
     public string? Mode { get; init; }
 
