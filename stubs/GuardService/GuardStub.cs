@@ -6,6 +6,7 @@ using TorviRo.Common.Configuration;
 using TorviRo.Common.Ipc;
 using TorviRo.Common.PrivafenId;
 using TorviRo.Common.Protection;
+using TorviRo.Common.SafeInternet;
 using TorviRo.Common.Security;
 using static TorviRo.Common.Ipc.GetPrivafenIdPairingStatusResponse;
 
@@ -32,11 +33,22 @@ public sealed class GuardStub
         """;
 
     private static readonly TimeSpan SessionLength = TimeSpan.FromMinutes(10);
+
+    /// <summary>The apps the stand-in says are installed.</summary>
+    private static readonly AppInventoryEntryResponse[] Inventory =
+    [
+        new() { DisplayName = "Block Builder", ExeName = "blockbuilder.exe" },
+        new() { DisplayName = "Chat", ExeName = "chat.exe" },
+        new() { DisplayName = "Video Player", ExeName = "videoplayer.exe" },
+        new() { DisplayName = "Homework Notes", ExeName = "notes.exe" },
+    ];
+
     private readonly object _gate = new();
     private readonly PinSessionOptions _pinOptions = new();
     private readonly Dictionary<string, DateTimeOffset> _sessions = [];
     private readonly Dictionary<string, (DateTimeOffset UnlockAt, bool LimitReached)> _pauses = [];
     private readonly List<Stream> _subscribers = [];
+    private readonly Dictionary<(DateOnly Day, string Exe), int> _blocks = [];
     private GuardConfig _config = new();
     private int _failedPins;
     private DateTimeOffset _lockedOutUntil;
@@ -52,6 +64,8 @@ public sealed class GuardStub
     private DateTimeOffset _graceNoticed;
 
     private static DateTimeOffset Now => DateTimeOffset.UtcNow;
+
+    private static DateOnly Today => DateOnly.FromDateTime(DateTime.Now);
 
     private bool SignedIn => _pairingState == Paired || _joinedOrg is not null;
 
@@ -149,6 +163,8 @@ public sealed class GuardStub
                     EndsNotBeforeUtc = _graceState == RemovalGraceStates.Running ? _graceNoticed + RemovalGraceOptions.Production.GraceLength : null,
                     StoodDownSinceUtc = _graceState == RemovalGraceStates.StoodDown ? _graceNoticed + RemovalGraceOptions.Production.GraceLength : null,
                 },
+                IpcMethods.GetDashboard => Dashboard(request.BodyAs<GetDashboardRequest>().LocalDate),
+                IpcMethods.GetAppInventory => Inventory,
                 IpcMethods.GetRecoveryCodeStatus => new GetRecoveryCodeStatusResponse
                 {
                     Status = "Ok",
@@ -187,6 +203,41 @@ public sealed class GuardStub
         _config = node.Deserialize<GuardConfig>(SectionPatcher.SerializerOptions)! with { Revision = _config.Revision + 1 };
         _ = PushAsync(IpcMethods.ConfigChanged, new ConfigChangedNotification { Revision = _config.Revision, ChangedSections = [.. request.Sections.Keys], Origin = ChangeOrigins.LocalUi });
         return new() { Status = "Ok", Revision = _config.Revision, CurrentSnapshot = _config };
+    }
+
+    /// <summary>A day from what the stand-in holds: the blocks its console pushed and the config's limits; it tracks no usage.</summary>
+    private GetDashboardResponse Dashboard(DateOnly date)
+    {
+        var blocks = _blocks.Where(block => block.Key.Day == date).ToList();
+        var limits = _config.TimeLimits.Where(limit => limit.Days.Length == 0 || limit.Days.Contains(date.DayOfWeek)).ToList();
+        return new()
+        {
+            Date = date,
+            IsToday = date == Today,
+            WithinRetentionWindow = true,
+            ScreenTimeSeconds = 0,
+            ProductiveSeconds = 0,
+            BlockedAttemptsToday = blocks.Sum(block => block.Value),
+            LimitsReachedCount = 0,
+            SafeInternetState = _config.SafeInternetEnabled ? SafeInternetState.Active : SafeInternetState.Off,
+            AppUsage = [.. blocks.Select(block => new DashboardAppUsageResponse
+            {
+                Target = block.Key.Exe,
+                DisplayName = block.Key.Exe,
+                Seconds = 0,
+                HasLimit = limits.Any(limit => !limit.IsCategory && string.Equals(limit.Target, block.Key.Exe, StringComparison.OrdinalIgnoreCase)),
+                LimitExceeded = false,
+                BlockedAttemptCount = block.Value,
+            })],
+            WebsiteActivity = [],
+            HourlyHistogram = new int[24],
+            Limits = [.. limits.Select(limit => new DashboardLimitResponse
+            {
+                Target = limit.Target, IsCategory = limit.IsCategory, LimitMinutes = limit.DailyMinutes, UsedMinutes = 0, Exceeded = false, RemainingMinutes = limit.DailyMinutes,
+            })],
+            WeeklyScreenTime = [.. Enumerable.Range(-6, 7).Select(day => new DashboardDailyScreenTimeResponse { Date = date.AddDays(day), Seconds = 0 })],
+            HasAnyData = blocks.Count > 0,
+        };
     }
 
     private UnlockPinResponse Unlock(string pin)
@@ -347,6 +398,7 @@ public sealed class GuardStub
             switch (words.FirstOrDefault())
             {
                 case "block":
+                    lock (_gate) _blocks[(Today, words[1])] = _blocks.GetValueOrDefault((Today, words[1])) + 1;
                     return await PushAsync(IpcMethods.AppBlocked, new AppBlockedNotification
                     {
                         ExeName = words[1],

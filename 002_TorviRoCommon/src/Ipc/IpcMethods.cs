@@ -36,6 +36,7 @@ public static class IpcMethods
     public const string JoinFleet = "JoinFleet";
     public const string GetRecoveryCodeStatus = "GetRecoveryCodeStatus";
     public const string GetRemovalGraceStatus = "GetRemovalGraceStatus";
+    public const string GetAppInventory = "GetAppInventory";
 
     public const string AppBlocked = "AppBlocked";
     public const string ShortFormFeedBlocked = "ShortFormFeedBlocked";
