@@ -3,6 +3,10 @@ using TorviRo.Common.Ipc;
 
 namespace TorviRo.UI.Services;
 
+/// <summary>
+/// Writes config sections with the parent session: the block window's allow rule, and any one
+/// section the settings window changes.
+/// </summary>
 internal sealed class BlockedAppAllowance
 {
     private readonly Func<Task<GuardConfig>> _getConfig;
@@ -19,7 +23,19 @@ internal sealed class BlockedAppAllowance
         _getSession = getSession;
     }
 
-    public async Task<ApplyConfigSectionsResponse?> AllowAsync(string exeName, string? category, DateTimeOffset? expiresAtUtc)
+    public Task<ApplyConfigSectionsResponse?> AllowAsync(string exeName, string? category, DateTimeOffset? expiresAtUtc)
+        => SetAppRuleAsync(new AppRule { Match = exeName, Category = category, Action = RuleAction.Allow, ExpiresAtUtc = expiresAtUtc });
+
+    /// <summary>
+    /// Drops every existing rule for the rule's exe, ignoring case, so exactly one rule remains for
+    /// it: this one, placed last.
+    /// </summary>
+    public Task<ApplyConfigSectionsResponse?> SetAppRuleAsync(AppRule rule)
+        => WriteAsync("appRules", snapshot => snapshot.AppRules
+            .Where(old => !string.Equals(old.Match, rule.Match, StringComparison.OrdinalIgnoreCase)).Append(rule).ToList());
+
+    /// <summary>Writes the one section <paramref name="build"/> makes from the current config.</summary>
+    public async Task<ApplyConfigSectionsResponse?> WriteAsync(string section, Func<GuardConfig, object> build)
     {
         // With no session, nothing is written and null is returned.
         var session = await _getSession(false).ConfigureAwait(true);
@@ -30,14 +46,9 @@ internal sealed class BlockedAppAllowance
         ApplyConfigSectionsResponse response;
         while (true)
         {
-            // Drops every existing rule for this exe, ignoring case, so exactly one rule remains
-            // for it: the new allow rule, placed last.
-            var rules = snapshot.AppRules.Where(rule => !string.Equals(rule.Match, exeName, StringComparison.OrdinalIgnoreCase))
-                .Append(new AppRule { Match = exeName, Category = category, Action = RuleAction.Allow, ExpiresAtUtc = expiresAtUtc })
-                .ToList();
             var sections = new Dictionary<string, System.Text.Json.JsonElement>
             {
-                ["appRules"] = System.Text.Json.JsonSerializer.SerializeToElement(rules, SectionPatcher.SerializerOptions),
+                [section] = System.Text.Json.JsonSerializer.SerializeToElement(build(snapshot), SectionPatcher.SerializerOptions),
             };
             response = await _apply(snapshot.Revision, sections, session).ConfigureAwait(true);
             // The session is refreshed only once; a second ERR_LOCKED is returned as is.
@@ -46,7 +57,7 @@ internal sealed class BlockedAppAllowance
                 refreshedSession = true;
                 session = await _getSession(true).ConfigureAwait(true);
                 if (session is null) return null;
-                // Settings are reread so the rules are rebuilt from current data.
+                // Settings are reread so the section is rebuilt from current data.
                 snapshot = await _getConfig().ConfigureAwait(true);
                 continue;
             }
