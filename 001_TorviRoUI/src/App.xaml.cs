@@ -7,8 +7,8 @@ using TorviRo.UI.Services;
 namespace TorviRo.UI;
 
 /// <summary>
-/// The program's start: the theme, one service client and one parent session, the tray icon, and the
-/// popups the service's notifications open.
+/// The program's start: the theme, one service client and one parent session, the tray icon with
+/// the settings window, and the popups the service's notifications open.
 /// </summary>
 public partial class App : Application
 {
@@ -25,6 +25,7 @@ public partial class App : Application
         _session = new ParentSession();
         _tray = new WinFormsNotifyIconHost { Visible = true };
         ShowTray(TrayStatus.Unreachable);
+        _tray.DoubleClick += (_, _) => OpenSettings();
 
         _client.AppBlocked += (_, n) => OnUi(() => ShowOnce(n.ExeName, () => new BlockDialog(_client, _session, n, n.DisplayName)));
         _client.ShortFormFeedBlocked += (_, n) => OnUi(() => ShowOnce(BlockDialog.FeedExeName(n.PlatformId), () => new BlockDialog(_client, _session, n.PlatformId)));
@@ -80,8 +81,10 @@ public partial class App : Application
     {
         _tray.IconState = status.State;
         _tray.Text = status.Tooltip;
-        _tray.MenuItems = status.Rows.Select(row => new TrayMenuItem(row, null, enabled: false)).ToList();
+        _tray.MenuItems = [.. status.Rows.Select(row => new TrayMenuItem(row, null, enabled: false)), TrayMenuItem.Separator, new TrayMenuItem("Open settings", OpenSettings)];
     }
+
+    private void OpenSettings() => ShowOnce("settings", () => new SettingsWindow(_client, _session, _store));
 
     private void ShowPause(PauseRequestedNotification notification)
     {
