@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TorviRo.Common.Accounts;
 using TorviRo.Common.Configuration;
 using TorviRo.Common.Ipc;
 using TorviRo.Common.PrivafenId;
@@ -28,6 +29,7 @@ public sealed class GuardStub
           approve [name]                                    approves the pending Privafen ID pairing
           org <name>                                        names the organisation fleet enrollment codes belong to
           grace <none|running|stoodDown>                    sets the removal grace the tray shows
+          extension <browser>                               the extension reports from a browser (process name, e.g. chrome)
           help                                              this list
         """;
 
@@ -50,6 +52,12 @@ public sealed class GuardStub
     private DateTimeOffset? _writesUntil;
     private string _graceState = RemovalGraceStates.None;
     private DateTimeOffset _graceNoticed;
+    private readonly List<UserAccountInfo> _accounts =
+    [
+        new() { Username = Environment.UserName, IsAdministrator = true, IsEnabled = true, IsCurrentUser = true, IsBuiltIn = false },
+        new() { Username = "Administrator", IsAdministrator = true, IsEnabled = false, IsCurrentUser = false, IsBuiltIn = true },
+    ];
+    private readonly Dictionary<string, DateTimeOffset> _extensionReports = new(StringComparer.OrdinalIgnoreCase);
 
     private static DateTimeOffset Now => DateTimeOffset.UtcNow;
 
@@ -153,6 +161,14 @@ public sealed class GuardStub
                 {
                     Status = "Ok",
                     LastMode = _joinedOrg is not null ? RecoveryPaneModes.Fleet : RecoveryPaneModes.Family,
+                },
+                IpcMethods.ListUserAccounts => new ListUserAccountsResponse { Accounts = [.. _accounts] },
+                IpcMethods.CreateChildAccount => CreateAccount(request.BodyAs<CreateChildAccountRequest>().Username, live),
+                IpcMethods.DemoteAccountToStandard => new DemoteAccountToStandardResponse { Status = ChangeAccount(request.BodyAs<DemoteAccountToStandardRequest>().Username, live, demote: true) },
+                IpcMethods.ResetAccountPassword => new ResetAccountPasswordResponse { Status = ChangeAccount(request.BodyAs<ResetAccountPasswordRequest>().Username, live, demote: false) },
+                IpcMethods.GetBrowserExtensionStatus => new GetBrowserExtensionStatusResponse
+                {
+                    Browsers = [.. _extensionReports.Select(r => new BrowserExtensionSighting(r.Key, (Now - r.Value).TotalSeconds))],
                 },
                 _ => throw new InvalidDataException($"Unknown request kind {request.Kind}."),
             };
@@ -406,6 +422,9 @@ public sealed class GuardStub
                     }
 
                     return await PushAsync(IpcMethods.ConfigChanged, new ConfigChangedNotification { Revision = _config.Revision, ChangedSections = [], Origin = ChangeOrigins.System }).ConfigureAwait(false);
+                case "extension":
+                    lock (_gate) _extensionReports[words[1]] = Now;
+                    return $"The extension reported from {words[1]}.";
                 default:
                     return Help;
             }
@@ -433,5 +452,35 @@ public sealed class GuardStub
         }
 
         return $"Pushed {kind} to {subscribers.Length} subscriber(s).";
+    }
+
+    /// <summary>Adds a standard account; passwords are not kept.</summary>
+    private CreateChildAccountResponse CreateAccount(string username, bool live)
+    {
+        if (!live || !AccountGuard.IsValidUsername(username) || _accounts.Any(a => string.Equals(a.Username, username, StringComparison.OrdinalIgnoreCase)))
+        {
+            return new() { Status = live ? "ERR_INVALID" : "ERR_LOCKED" };
+        }
+
+        var account = new UserAccountInfo { Username = username, IsAdministrator = false, IsEnabled = true, IsCurrentUser = false, IsBuiltIn = false };
+        _accounts.Add(account);
+        return new() { Status = "Ok", Account = account };
+    }
+
+    /// <summary>Demotes an account or takes a new password for it (passwords are not kept).</summary>
+    private string ChangeAccount(string username, bool live, bool demote)
+    {
+        var index = _accounts.FindIndex(a => string.Equals(a.Username, username, StringComparison.OrdinalIgnoreCase));
+        if (!live || index < 0)
+        {
+            return live ? "ERR_INVALID" : "ERR_LOCKED";
+        }
+
+        if (demote)
+        {
+            _accounts[index] = _accounts[index] with { IsAdministrator = false };
+        }
+
+        return "Ok";
     }
 }

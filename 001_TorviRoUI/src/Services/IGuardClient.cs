@@ -21,4 +21,18 @@ public interface IGuardClient
     Task<CancelPrivafenIdPairingResponse> CancelPrivafenIdPairingAsync();
 
     Task<GetPrivafenIdAuthStateResponse> GetPrivafenIdAuthStateAsync(CancellationToken cancellationToken = default);
+
+    Task<PreviewFleetEnrollmentResponse> PreviewFleetEnrollmentAsync(string code, string sessionToken);
+
+    Task<JoinFleetResponse> JoinFleetAsync(string code, string? personId, string? personName, string sessionToken);
+
+    Task<ListUserAccountsResponse> ListUserAccountsAsync();
+
+    Task<CreateChildAccountResponse> CreateChildAccountAsync(string username, string? password, string sessionToken);
+
+    Task<DemoteAccountToStandardResponse> DemoteAccountToStandardAsync(string username, string sessionToken);
+
+    Task<ResetAccountPasswordResponse> ResetAccountPasswordAsync(string username, string newPassword, string sessionToken);
+
+    Task<GetBrowserExtensionStatusResponse> GetBrowserExtensionStatusAsync();
 }

@@ -24,7 +24,7 @@ public sealed record GetBrowserExtensionStatusResponse
 /// One browser install that has reported, and how long ago. Kept as plain data so the child side
 /// never has to reference the service assembly to read it.
 /// </summary>
-/// <param name="Browser">The reporting browser's exe (e.g. <c>chrome.exe</c>).</param>
+/// <param name="Browser">The reporting browser's process name (e.g. <c>chrome</c>).</param>
 /// <param name="SecondsSinceLastReport">How long ago the extension for this browser last reported.</param>
 /// <param name="SecondsSinceBrowserUsed">How long ago the browser was last seen in use. <c>null</c> when unknown.</param>
 /// <param name="EverReported">

@@ -43,4 +43,10 @@ public static class IpcMethods
     public const string LimitWarning = "LimitWarning";
     public const string BrowserClosed = "BrowserClosed";
     public const string ConfigChanged = "ConfigChanged";
+
+    public const string ListUserAccounts = "ListUserAccounts";
+    public const string CreateChildAccount = "CreateChildAccount";
+    public const string DemoteAccountToStandard = "DemoteAccountToStandard";
+    public const string ResetAccountPassword = "ResetAccountPassword";
+    public const string GetBrowserExtensionStatus = "GetBrowserExtensionStatus";
 }
