@@ -30,9 +30,20 @@ public partial class App : Application
         _client.ShortFormFeedBlocked += (_, n) => OnUi(() => ShowOnce(BlockDialog.FeedExeName(n.PlatformId), () => new BlockDialog(_client, _session, n.PlatformId)));
         _client.PauseRequested += (_, n) => OnUi(() => ShowPause(n));
         _client.LimitWarning += (_, n) => OnUi(() => new LimitWarningToast(_client, _session, n.Target, n.IsCategory, n.RemainingMinutes, n.DisplayName).Show());
-        _client.BrowserClosed += (_, n) => OnUi(() => new BrowserClosedToast(n).Show());
+        _client.BrowserClosed += (_, n) => OnUi(() =>
+        {
+            var toast = new BrowserClosedToast(n);
+            toast.ConfigureExtensionRequested += (_, _) => ShowOnce("setup-wizard", () => new OnboardingWindow(_client, machine: Onboarding.OnboardingStateMachine.ForBrowserExtensionFix()));
+            toast.Show();
+        });
         _client.ConfigChanged += (_, _) => OnUi(() => _ = RefreshTrayAsync());
         _ = ListenAsync();
+
+        // First run: the setup wizard until it has been finished once.
+        if (!new Onboarding.FileOnboardingStateStore().IsCompleted)
+        {
+            ShowOnce("setup-wizard", () => new OnboardingWindow(_client));
+        }
     }
 
     protected override void OnExit(ExitEventArgs e)
