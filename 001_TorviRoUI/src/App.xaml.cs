@@ -34,7 +34,7 @@ public partial class App : Application
         _client.BrowserClosed += (_, n) => OnUi(() =>
         {
             var toast = new BrowserClosedToast(n);
-            toast.ConfigureExtensionRequested += (_, _) => ShowOnce("setup-wizard", () => new OnboardingWindow(_client, machine: Onboarding.OnboardingStateMachine.ForBrowserExtensionFix()));
+            toast.ConfigureExtensionRequested += (_, _) => ShowOnce("setup-wizard", () => new OnboardingWindow(_client, machine: Onboarding.OnboardingStateMachine.ForBrowserExtensionFix(), parentSession: _session));
             toast.Show();
         });
         _client.ConfigChanged += (_, _) => OnUi(() => _ = RefreshTrayAsync());
@@ -43,7 +43,7 @@ public partial class App : Application
         // First run: the setup wizard until it has been finished once.
         if (!new Onboarding.FileOnboardingStateStore().IsCompleted)
         {
-            ShowOnce("setup-wizard", () => new OnboardingWindow(_client));
+            ShowOnce("setup-wizard", () => new OnboardingWindow(_client, parentSession: _session));
         }
     }
 

@@ -30,6 +30,8 @@ public partial class OnboardingWindow : Window
 
     /// <summary>The parent session the wizard's service calls carry, and the PIN stored on the Pin step.</summary>
     private UnlockPinSuccess? _session;
+    /// <summary>The program's one parent session: a PIN typed into <see cref="PinDialog"/> unlocks it too.</summary>
+    private readonly ParentSession? _parentSession;
     private string? _storedPin;
 
     private bool _privafenBrowserInstalled;
@@ -59,11 +61,13 @@ public partial class OnboardingWindow : Window
         Func<IBrowserLauncher>? browserLauncherFactory = null,
         IWindowEnumerator? enumerator = null,
         Func<string>? dataRootFactory = null,
-        OnboardingStateMachine? machine = null)
+        OnboardingStateMachine? machine = null,
+        ParentSession? parentSession = null)
     {
         InitializeComponent();
         _client = client ?? throw new ArgumentNullException(nameof(client));
         _machine = machine ?? new OnboardingStateMachine();
+        _parentSession = parentSession;
         _privafenBrowserTimer.Tick += OnPrivafenBrowserTimerTick;
         _store = store ?? new FileOnboardingStateStore();
         _browserLauncherFactory = browserLauncherFactory ?? (static () => new ProcessBrowserLauncher());
@@ -352,6 +356,7 @@ public partial class OnboardingWindow : Window
     private async Task<string?> EnsureSessionTokenAsync(bool inline)
         => _session is { } session && session.ExpiresAtUtc > DateTimeOffset.UtcNow
             ? session.Token
+            : _parentSession is { IsUnlocked: true } parent ? parent.Token
             : await TryRefreshSessionTokenAsync(inline).ConfigureAwait(true);
 
     /// <summary>
@@ -369,6 +374,7 @@ public partial class OnboardingWindow : Window
         else if (_client is GuardServiceClient client && PinDialog.RequestUnlock(this, client, out UnlockPinSuccess? unlock))
         {
             _session = unlock;
+            _parentSession?.Unlock(unlock!.Token, unlock.ExpiresAtUtc);
         }
 
         return _session?.Token;
