@@ -339,7 +339,7 @@ public partial class OnboardingWindow : Window
             if (status == "Ok")
             {
                 _storedPin = _machine.Pin;
-                _session = ToSession(unlock) ?? _session;
+                _session = UnlockPinSuccess.From(unlock) ?? _session;
                 return true;
             }
         }
@@ -369,7 +369,7 @@ public partial class OnboardingWindow : Window
         _session = null;
         if (_storedPin is { } pin)
         {
-            _session = ToSession(await RunBusyAsync("Checking your PIN…", inline, () => _client.UnlockAsync(pin)).ConfigureAwait(true));
+            _session = UnlockPinSuccess.From(await RunBusyAsync("Checking your PIN…", inline, () => _client.UnlockAsync(pin)).ConfigureAwait(true));
         }
         else if (_client is GuardServiceClient client && PinDialog.RequestUnlock(this, client, out UnlockPinSuccess? unlock))
         {
@@ -379,9 +379,6 @@ public partial class OnboardingWindow : Window
 
         return _session?.Token;
     }
-
-    private static UnlockPinSuccess? ToSession(UnlockPinResponse? unlock)
-        => unlock is { Success: true, Token: { } token, ExpiresAtUtc: { } expires } ? new UnlockPinSuccess(token, expires) : null;
 
     /// <summary>Reads the device's accounts from the service into the state machine.</summary>
     private async Task LoadAccountsAsync()

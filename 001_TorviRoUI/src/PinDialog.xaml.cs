@@ -63,9 +63,9 @@ public partial class PinDialog : Window
         try
         {
             var response = await _client.UnlockAsync(PinInput.Password).ConfigureAwait(true);
-            if (response.Success && response.Token is { } token && response.ExpiresAtUtc is { } expires)
+            _unlock = UnlockPinSuccess.From(response);
+            if (_unlock is not null)
             {
-                _unlock = new UnlockPinSuccess(token, expires);
                 DialogResult = true;
                 return;
             }
