@@ -80,11 +80,14 @@ public sealed class GuardStub
     /// <summary>Accepts connections until cancelled: one request each, or a subscription held open.</summary>
     public async Task ServeAsync(string pipeName, CancellationToken cancellationToken)
     {
+        var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         while (true)
         {
-            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
+            // The next connection's listener waits before this one is answered.
+            var next = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             _ = HandleAsync(pipe);
+            pipe = next;
         }
     }
 

@@ -11,11 +11,18 @@ public class GuardServiceClientTests
 {
     private readonly string _pipe = "torviro-test-" + Guid.NewGuid().ToString("N");
 
+    internal static NamedPipeServerStream Listen(string pipe) =>
+        new(pipe, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
     /// <summary>Accepts one connection, reads its request, writes the given answers and hangs up.</summary>
-    internal static async Task<IpcEnvelope> ServeOnceAsync(string pipe, params IpcEnvelope[] answers)
+    internal static Task<IpcEnvelope> ServeOnceAsync(string pipe, params IpcEnvelope[] answers) => ServeOnceAsync(Listen(pipe), () => { }, answers);
+
+    /// <summary>As above on a listener already waiting; <paramref name="connected"/> runs before the answer, so a next listener waits by then.</summary>
+    internal static async Task<IpcEnvelope> ServeOnceAsync(NamedPipeServerStream listener, Action connected, params IpcEnvelope[] answers)
     {
-        await using var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        await using var server = listener;
         await server.WaitForConnectionAsync();
+        connected();
         using var reader = new StreamReader(server, leaveOpen: true);
         var request = await IpcFraming.ReadAsync(reader);
         foreach (var answer in answers)

@@ -9,15 +9,17 @@ public class PrivafenIdSyncTests
 {
     private readonly string _pipe = "torviro-test-" + Guid.NewGuid().ToString("N");
 
-    /// <summary>Serves one connection per answer, in order, and returns the requests.</summary>
+    /// <summary>Serves one connection per answer, in order, and returns the requests; the next listener waits before each answer.</summary>
     private async Task<List<IpcEnvelope>> ServeAsync(params IpcEnvelope[] answers)
     {
         var requests = new List<IpcEnvelope>();
+        var listener = GuardServiceClientTests.Listen(_pipe);
         foreach (var answer in answers)
         {
-            requests.Add(await GuardServiceClientTests.ServeOnceAsync(_pipe, answer));
+            requests.Add(await GuardServiceClientTests.ServeOnceAsync(listener, () => listener = GuardServiceClientTests.Listen(_pipe), answer));
         }
 
+        await listener.DisposeAsync();
         return requests;
     }
 
