@@ -146,7 +146,7 @@ public partial class OnboardingWindow : Window
             WelcomeTitle.Text = _machine.IsRerun ? "Review your setup" : $"Welcome to {ClientBranding.ProductName}";
             WelcomeBody.Text = _machine.IsRerun
                 ? "Go through the steps to change your choices. Protection stays on while you do."
-                : "A few steps set up protection on this computer. Skip takes the recommended settings and goes on to the PIN.";
+                : "A few steps set up protection on this computer. Skip takes the recommended settings and goes on to who uses this computer.";
             RenderDeviceUserStep();
             RenderAccountsStep();
             RenderPrivafenBrowserStep();

@@ -11,11 +11,12 @@ namespace TorviRo.UI.Tests;
 
 public class OnboardingTests
 {
-    /// <summary>Answers what Finish calls, noting each call; usernames in Failing are refused.</summary>
+    /// <summary>Answers what Finish calls, noting each call; usernames in Failing are refused, a call for one in Throwing throws once.</summary>
     private sealed class FakeGuard : IGuardClient
     {
         public List<string> Calls { get; } = [];
         public HashSet<string> Failing { get; } = [];
+        public HashSet<string> Throwing { get; } = [];
         public string ApplyStatus { get; set; } = "Ok";
         public IReadOnlyDictionary<string, JsonElement>? Sections { get; private set; }
         private static readonly NotSupportedException Unused = new();
@@ -33,6 +34,11 @@ public class OnboardingTests
         private string Note(string call, string username, string token)
         {
             Calls.Add($"{call} {token}");
+            if (Throwing.Remove(username))
+            {
+                throw new IOException("Broken pipe");
+            }
+
             return Failing.Contains(username) ? "ERR_INVALID" : "Ok";
         }
 
@@ -65,6 +71,7 @@ public class OnboardingTests
         var machine = new OnboardingStateMachine { PrivafenIdMode = PrivafenIdDeviceMode.Shared, Mode = ProtectionMode.AllowListOnly, SafeInternetEnabled = false };
         (machine.BlockVpnProxy, machine.VpnProxyBypassAcknowledged) = (false, true);
         machine.Accounts = [Account("dad", admin: true), Account("sam", admin: false)];
+        machine.SetChildMarked("sam", true);
         machine.QueueChildAccountCreation("kid", "pw");
         machine.QueueDemotion("dad");
         machine.QueuePasswordReset("sam", "new1");
@@ -81,12 +88,31 @@ public class OnboardingTests
         Assert.Equal(["ads:Block", "vpn:Allow", "tor:Allow"], guard.Sections["categoryRules"].EnumerateArray()
             .Select(r => $"{r.GetProperty("category").GetString()}:{r.GetProperty("action").GetString()}"));
         Assert.False(guard.Sections["safeInternetEnabled"].GetBoolean());
+        Assert.Equal(["kid", "sam"], guard.Sections["childUsernames"].EnumerateArray().Select(u => u.GetString()).Order());
         Assert.False(store.IsCompleted);
 
         guard.Failing.Clear();
         guard.Calls.Clear();
         Assert.Equal("Ok", await OnboardingFinish.ApplyAsync(guard, machine, store, "t2"));
         Assert.Equal(["apply 4 t2", "demote dad t2"], guard.Calls);
+        Assert.True(store.IsCompleted);
+    }
+
+    [Fact]
+    public async Task A_Finish_retried_after_a_call_threw_sends_only_what_had_not_gone_through()
+    {
+        var machine = new OnboardingStateMachine { PrivafenIdMode = PrivafenIdDeviceMode.Shared, Mode = ProtectionMode.AllowListOnly };
+        machine.Accounts = [Account("dad", admin: true)];
+        machine.QueueChildAccountCreation("kid", null);
+        machine.QueueDemotion("dad");
+        var guard = new FakeGuard { Throwing = { "dad" } };
+        var store = new FileOnboardingStateStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "done"));
+
+        await Assert.ThrowsAsync<IOException>(() => OnboardingFinish.ApplyAsync(guard, machine, store, "t1"));
+        guard.Calls.Clear();
+
+        Assert.Equal("Ok", await OnboardingFinish.ApplyAsync(guard, machine, store, "t1"));
+        Assert.Equal(["apply 4 t1", "demote dad t1"], guard.Calls);
         Assert.True(store.IsCompleted);
     }
 

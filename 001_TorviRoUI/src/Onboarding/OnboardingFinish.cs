@@ -23,6 +23,7 @@ public static class OnboardingFinish
             ["safeInternetEnabled"] = Element(machine.SafeInternetEnabled),
             ["blockIncompatibleBrowsers"] = Element(machine.BlockIncompatibleBrowsers ?? true),
             ["uninstallProtectionEnabled"] = Element(machine.UninstallProtectionEnabled),
+            ["childUsernames"] = Element(machine.MarkedChildUsernames),
         };
         if (machine.Mode is { } mode)
         {
@@ -36,22 +37,29 @@ public static class OnboardingFinish
         }
 
         List<string> created = [], demoted = [], reset = [];
-        foreach (PendingChildAccount account in machine.PendingAccountCreations)
+        try
         {
-            status = Note((await client.CreateChildAccountAsync(account.Username, account.Password, sessionToken).ConfigureAwait(false)).Status, account.Username, created, status);
+            foreach (PendingChildAccount account in machine.PendingAccountCreations)
+            {
+                status = Note((await client.CreateChildAccountAsync(account.Username, account.Password, sessionToken).ConfigureAwait(false)).Status, account.Username, created, status);
+            }
+
+            foreach (string username in machine.PendingDemotions)
+            {
+                status = Note((await client.DemoteAccountToStandardAsync(username, sessionToken).ConfigureAwait(false)).Status, username, demoted, status);
+            }
+
+            foreach (PendingPasswordReset change in machine.PendingPasswordResets)
+            {
+                status = Note((await client.ResetAccountPasswordAsync(change.Username, change.NewPassword, sessionToken).ConfigureAwait(false)).Status, change.Username, reset, status);
+            }
+        }
+        finally
+        {
+            // Also when a call throws, so what went through is not sent again.
+            machine.MarkAccountWorkApplied(created, demoted, reset);
         }
 
-        foreach (string username in machine.PendingDemotions)
-        {
-            status = Note((await client.DemoteAccountToStandardAsync(username, sessionToken).ConfigureAwait(false)).Status, username, demoted, status);
-        }
-
-        foreach (PendingPasswordReset change in machine.PendingPasswordResets)
-        {
-            status = Note((await client.ResetAccountPasswordAsync(change.Username, change.NewPassword, sessionToken).ConfigureAwait(false)).Status, change.Username, reset, status);
-        }
-
-        machine.MarkAccountWorkApplied(created, demoted, reset);
         if (status == "Ok")
         {
             store.MarkCompleted();

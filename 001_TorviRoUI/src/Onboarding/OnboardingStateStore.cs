@@ -10,11 +10,11 @@ public interface IOnboardingStateStore
     void MarkCompleted();
 }
 
-/// <summary>Keeps the completion as a marker file under the user's local application data.</summary>
+/// <summary>Keeps the completion as a marker file under the common application data, the same for every account.</summary>
 public sealed class FileOnboardingStateStore(string? path = null) : IOnboardingStateStore
 {
     private readonly string _path = path ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorviRo", "setup-completed");
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorviRo", "setup-completed");
 
     public bool IsCompleted => File.Exists(_path);
 

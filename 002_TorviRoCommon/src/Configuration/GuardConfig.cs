@@ -36,6 +36,9 @@ public sealed record GuardConfig
     public bool BlockIncompatibleBrowsers { get; init; } = true;
 
     public bool UninstallProtectionEnabled { get; init; } = true;
+
+    /// <summary>The Windows accounts the setup wizard marked as a child's.</summary>
+    public IReadOnlyList<string> ChildUsernames { get; init; } = [];
 }
 
 public sealed record AppRule
