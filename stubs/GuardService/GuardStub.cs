@@ -80,12 +80,15 @@ public sealed class GuardStub
     /// <summary>Accepts connections until cancelled: one request each, or a subscription held open.</summary>
     public async Task ServeAsync(string pipeName, CancellationToken cancellationToken)
     {
-        var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        NamedPipeServerStream Listen() =>
+            new(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
+        var pipe = Listen();
         while (true)
         {
             await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
             // The next connection's listener waits before this one is answered.
-            var next = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var next = Listen();
             _ = HandleAsync(pipe);
             pipe = next;
         }
