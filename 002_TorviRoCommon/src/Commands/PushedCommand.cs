@@ -53,7 +53,9 @@ public static class PushedCommand
 
             return new IncomingCommand(id, kind, blob);
         }
-        catch (JsonException)
+        // GetString throws InvalidOperationException for an escaped lone surrogate, which the
+        // parser accepts.
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return null;
         }

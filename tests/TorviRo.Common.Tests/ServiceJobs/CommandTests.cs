@@ -57,6 +57,7 @@ public class CommandTests
     {
         Assert.Equal(new IncomingCommand("c1", "lock", "b"), PushedCommand.TryParse("""{"id":"c1","kind":"lock","blob":"b"}"""u8));
         Assert.Null(PushedCommand.TryParse("""{"id":"c1","kind":"lock","blob":7}"""u8));
+        Assert.Null(PushedCommand.TryParse("""{"id":"c1","kind":"lock","blob":"\ud800"}"""u8));
         Assert.Null(PushedCommand.Subject("prod", "dev.*"));
     }
 }
