@@ -128,11 +128,11 @@ public partial class AddLimitDialog : Window
 
         Loaded += (_, _) =>
         {
-            // On Add, focus goes straight to the dropdown — the cursor belongs there.
+            // On Add, focus goes straight to the visible dropdown — the cursor belongs there.
             // On Edit, the dropdowns are disabled so leave focus alone.
             if (!_isEdit)
             {
-                WebsiteCombo.Focus();
+                (CategoryRadio.IsChecked == true ? CategoryCombo : AppRadio.IsChecked == true ? AppCombo : WebsiteCombo).Focus();
             }
         };
     }

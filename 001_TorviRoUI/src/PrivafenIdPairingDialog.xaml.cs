@@ -548,8 +548,14 @@ namespace TorviRo.UI
         {
             if (_verificationUrl is not null)
             {
-                // Unlike the automatic open, an exception here is not caught.
-                PrivafenIdBrowserLauncher.Open(_verificationUrl);
+                try
+                {
+                    PrivafenIdBrowserLauncher.Open(_verificationUrl);
+                }
+                catch
+                {
+                    // The address stays on screen to open by hand.
+                }
             }
         }
 
@@ -619,9 +625,14 @@ namespace TorviRo.UI
         {
             if (e.Key == Key.Escape)
             {
-                // Escape always goes through Cancel(), even in the code state, so the server-side
-                // pairing is left pending there; only the code-state Cancel button and a user
-                // close cancel it.
+                // Escape goes through Cancel(); once a code has been shown it also cancels the
+                // server-side pairing, as a user close does.
+                if (_code is not null)
+                {
+                    // Fire-and-forget.
+                    _ = _client.CancelPrivafenIdPairingAsync();
+                }
+
                 Cancel();
                 e.Handled = true;
             }

@@ -26,5 +26,8 @@ public class PairingMessagesAndMidnightTests
         // 30 March 2025 has 23 hours there: the clocks go forward.
         Assert.Equal(new DateTimeOffset(2025, 3, 30, 22, 0, 0, TimeSpan.Zero),
             LocalMidnightCalculator.NextLocalMidnightUtc(new DateTimeOffset(2025, 3, 30, 10, 0, 0, TimeSpan.Zero), berlin));
+        // Havana's clocks go from midnight to 01:00 on 9 March 2025: the evening before ends at 05:00 UTC.
+        Assert.Equal(new DateTimeOffset(2025, 3, 9, 5, 0, 0, TimeSpan.Zero),
+            LocalMidnightCalculator.NextLocalMidnightUtc(new DateTimeOffset(2025, 3, 9, 1, 0, 0, TimeSpan.Zero), TimeZoneInfo.FindSystemTimeZoneById("America/Havana")));
     }
 }

@@ -23,8 +23,10 @@ public class PrivafenIdSyncTests
         return requests;
     }
 
-    private PrivafenIdSyncProvider Provider(Func<string?> token) =>
-        new(new GuardServiceClient(_pipe), _ => Task.FromResult(token()), (_, _) => throw new InvalidOperationException("no pairing here"));
+    private PrivafenIdSyncProvider Provider(Func<string?> token, PrivafenIdDeviceMode? pairedMode = null) =>
+        new(new GuardServiceClient(_pipe), _ => Task.FromResult(token()), (_, _) => pairedMode is null
+            ? throw new InvalidOperationException("no pairing here")
+            : Task.FromResult<(bool, string?, PrivafenIdDeviceMode?)>((true, "Den PC", pairedMode)));
 
     /// <summary>Waits for the provider's own first read, which its constructor starts.</summary>
     private static async Task UntilAsync(Func<bool> condition)
@@ -95,22 +97,28 @@ public class PrivafenIdSyncTests
     }
 
     [Fact]
-    public async Task A_failed_status_read_keeps_the_auth_state_and_a_refused_sync_reads_it_again()
+    public async Task Failed_reads_keep_the_last_known_state_and_a_refused_sync_reads_it_again()
     {
-        var served = ServeAsync(
-            Auth(true, "fleet", organization: "School"),
-            IpcEnvelope.Create(IpcMethods.Error, new IpcErrorResponse { Error = "ERR_INVALID" }),
-            IpcEnvelope.Create(IpcMethods.SyncNow, new SyncNowResponse { Status = "ERR_LOCKED", SignedIn = true }),
-            Auth(false));
-        var provider = Provider(() => "t");
+        var failed = IpcEnvelope.Create(IpcMethods.Error, new IpcErrorResponse { Error = "ERR_INVALID" });
+        var refused = IpcEnvelope.Create(IpcMethods.SyncNow, new SyncNowResponse { Status = "ERR_LOCKED", SignedIn = true });
+        var served = ServeAsync(Auth(true, "fleet", organization: "School"), failed, refused, failed, failed, refused, Auth(false));
+        var provider = Provider(() => "t", PrivafenIdDeviceMode.Shared);
 
         await UntilAsync(() => provider.State.Mode == PrivafenIdDeviceMode.Fleet);
+        var state = provider.State;
         Assert.Equal((SyncAccountStatus.SignedIn, PrivafenIdWriteCapability.Unknown, "School"),
-            (provider.State.Status, provider.State.WriteCapability, provider.State.OrganizationName));
-        await provider.SyncNowAsync(CancellationToken.None);
+            (state.Status, state.WriteCapability, state.OrganizationName));
 
+        // Neither Checking nor Connecting outlives a re-read that fails.
+        await provider.SyncNowAsync(CancellationToken.None);
+        Assert.Same(state, provider.State);
+        await provider.SignInAsync(CancellationToken.None);
+        Assert.Equal((SyncAccountStatus.SignedIn, PrivafenIdDeviceMode.Shared, "Den PC"),
+            (provider.State.Status, provider.State.Mode, provider.State.DeviceName));
+
+        await provider.SyncNowAsync(CancellationToken.None);
         Assert.Equal(SyncAccountStatus.NotSignedIn, provider.State.Status);
-        Assert.Equal(4, (await served).Count);
+        Assert.Equal(7, (await served).Count);
     }
 
     [Fact]

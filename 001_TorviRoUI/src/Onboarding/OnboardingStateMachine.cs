@@ -516,13 +516,13 @@ public sealed partial class OnboardingStateMachine
     /// <summary>The confirm field — see <see cref="ResetPasswordValue"/>.</summary>
     public string ResetPasswordConfirmValue { get; set; } = string.Empty;
 
-    /// <summary>null when the form is ready to Confirm — non-empty and
+    /// <summary>null when the form is ready to Confirm — not blank and
     /// matching.</summary>
     public string? ResetPasswordValidationError
     {
         get
         {
-            if (string.IsNullOrEmpty(ResetPasswordValue))
+            if (string.IsNullOrWhiteSpace(ResetPasswordValue))
                 return "Enter a new password.";
             if (ResetPasswordValue != ResetPasswordConfirmValue)
                 return "Passwords don't match.";

@@ -19,7 +19,7 @@ public sealed class PauseDialogViewModel
     private const string WrongSessionError =
         "PrivafenGuard could not confirm this answer came from your session. Please try again.";
 
-    private readonly PauseRequestedNotification _notification;
+    private PauseRequestedNotification _notification;
     private readonly Func<string, string, Task<string>> _resolve;
     private readonly TimeProvider _clock;
     /// <summary>
@@ -111,7 +111,7 @@ public sealed class PauseDialogViewModel
     public void Tick() => Changed?.Invoke(this, EventArgs.Empty);
 
     /// <summary>True when the popup may close; false when it is reopened
-    /// (TooEarly, wrong session or host unreachable) — in which case the window stays open.</summary>
+    /// (TooEarly, limit reached, wrong session or host unreachable) — in which case the window stays open.</summary>
     public async Task<bool> ContinueAsync()
     {
         if (!CanContinue)
@@ -144,7 +144,8 @@ public sealed class PauseDialogViewModel
                 _unlockAt = _clock.GetUtcNow().AddSeconds(1); // mandatory re-wait
                 return Reopen(null);
             case StatusLimitReached:
-                return true;
+                _notification = _notification with { LimitReached = true };
+                return Reopen(null);
             case StatusWrongSession:
                 return Reopen(WrongSessionError);
             // Unrecognised statuses close the popup.

@@ -26,8 +26,10 @@ public static class LocalMidnightCalculator
         // next midnight is 22:00 UTC.
         var nextMidnightLocal = DateTime.SpecifyKind(localNow.Date.AddDays(1), DateTimeKind.Unspecified);
         // If midnight falls inside a daylight-saving gap in this zone, the local time is invalid
-        // and ConvertTimeToUtc throws.
-        var nextMidnightUtc = TimeZoneInfo.ConvertTimeToUtc(nextMidnightLocal, localTimeZone);
+        // (ConvertTimeToUtc would throw); the day then ends one tick after its last valid tick.
+        var nextMidnightUtc = localTimeZone.IsInvalidTime(nextMidnightLocal)
+            ? TimeZoneInfo.ConvertTimeToUtc(nextMidnightLocal.AddTicks(-1), localTimeZone).AddTicks(1)
+            : TimeZoneInfo.ConvertTimeToUtc(nextMidnightLocal, localTimeZone);
         return new DateTimeOffset(nextMidnightUtc, TimeSpan.Zero);
     }
 }

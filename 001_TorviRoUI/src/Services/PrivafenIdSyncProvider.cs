@@ -162,9 +162,13 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
             }
 
             // The pairing result's display name is shown as DeviceName from now on. Its mode is
-            // ignored, because the refresh reads the mode from the service.
+            // used only if the refresh, which reads the mode from the service, fails.
             _lastDeviceName = displayName;
             await RefreshStateAsync(cancellationToken).ConfigureAwait(true);
+            if (State.Status == SyncAccountStatus.SigningIn)
+            {
+                SetState(BuildSignedInState(null, mode, null));
+            }
         }
         catch
         {
@@ -218,6 +222,8 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
             return;
         }
 
+        // A fallback refresh that fails keeps the state from before Checking.
+        var lastKnown = State;
         try
         {
             var token = await _ensureSessionTokenAsync(cancellationToken).ConfigureAwait(true);
@@ -261,6 +267,11 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
         {
             // Manual check — re-read whatever state the service now reports.
             await RefreshStateAsync(cancellationToken).ConfigureAwait(true);
+        }
+
+        if (State.Status == SyncAccountStatus.Syncing)
+        {
+            SetState(lastKnown);
         }
     }
 
