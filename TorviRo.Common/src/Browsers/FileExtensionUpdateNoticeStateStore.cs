@@ -35,7 +35,7 @@ public sealed class FileExtensionUpdateNoticeStateStore : IExtensionUpdateNotice
             foreach (var (key, value) in dto.FirstSeenBelowUtc ?? [])
             {
                 // Defensive cap: at most 32 entries with keys of at most 32 characters.
-                if (clean.Count >= 32) break;
+                if (clean.Count >= ExtensionUpdateNoticeTracker.MaxTrackedBrowsers) break;
                 if (string.IsNullOrWhiteSpace(key) || key.Length > 32) continue;
                 clean[key] = value;
             }

@@ -123,7 +123,7 @@ public sealed class CommandVerifier(
         JsonNode c, string jti, string dev, DateTimeOffset expires, out string reason)
     {
         // Unknown body fields are tolerated; a CLOSED schema needs the version gate.
-        if (c["schemaVersion"]?.GetValue<int>() != 1)
+        if (c["schemaVersion"]?.GetValue<int>() != Diagnostics.DiagnosticsContract.SchemaVersion)
         { reason = "unsupported schema"; return null; }
         var scope = c["scope"]?.GetValue<string>();
         var ticket = c["ticket"]?.GetValue<string>();
@@ -140,7 +140,7 @@ public sealed class CommandVerifier(
         if (!valid) { reason = "bad claims"; return null; }
         reason = "ok";
         return new TorviRo.Common.Diagnostics.DiagnosticsRequest(
-            jti, scope!, 1,
+            jti, scope!, Diagnostics.DiagnosticsContract.SchemaVersion,
             ticket!, maxBytes!.Value, uploadUrl!, dev, expires);
     }
 

@@ -166,8 +166,8 @@ public sealed partial class PrivafenIdGraphQlClient : IPrivafenIdGraphQlClient, 
         ArgumentException.ThrowIfNullOrWhiteSpace(accessToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(deviceRecordId);
         ArgumentNullException.ThrowIfNull(codes);
-        if (codes.Count is 0 or > 5)
-            throw new ArgumentException($"A set has 1 to 5 codes, got {codes.Count}.", nameof(codes));
+        if (codes.Count is 0 or > RecoveryCodeStore.MaxCodesPerSet)
+            throw new ArgumentException($"A set has 1 to {RecoveryCodeStore.MaxCodesPerSet} codes, got {codes.Count}.", nameof(codes));
 
         var wire = new List<RecoveryCodeInputWire>(codes.Count);
         foreach (var generated in codes)

@@ -18,10 +18,10 @@ public static class DeviceReference
     {
         ArgumentException.ThrowIfNullOrEmpty(deviceRecordId);
 
-        Span<byte> hash = stackalloc byte[32];
+        Span<byte> hash = stackalloc byte[SHA256.HashSizeInBytes];
         SHA256.HashData(Encoding.UTF8.GetBytes(deviceRecordId), hash);
 
-        string payload = RecoveryCodeAlphabet.Encode(hash[..5]);
+        string payload = RecoveryCodeAlphabet.Encode(hash[..RecoveryCodeAlphabet.EncodedByteCount]);
 
         return $"{Prefix}{payload.AsSpan(0, 4)}-{payload.AsSpan(4)}";
     }
