@@ -60,23 +60,21 @@ public static class DiagnosticsSummaryBuilder
             ["enrolment"] = new JsonObject { ["state"] = OneOf(f.EnrolmentState, "ok", "revoked", "expired") ?? "unknown" },
             ["tamper"] = new JsonObject { ["state"] = OneOf(f.TamperState, "ok", "tampered", "guard_off") ?? "unknown" },
         };
-        // core aliases root, so every write below lands in the returned object.
-        JsonObject core = root;
-        if (Matching(f.AppVersion, Version) is { } av) core["app"] = new JsonObject { ["version"] = av, ["supported"] = f.AppSupported };
-        if (Matching(f.OsVersion, Version) is { } ov) core["os"] = new JsonObject { ["version"] = ov, ["supported"] = f.OsSupported };
-        if (Positive(f.UptimeSeconds) is { } up) core["uptimeSeconds"] = up;
+        if (Matching(f.AppVersion, Version) is { } av) root["app"] = new JsonObject { ["version"] = av, ["supported"] = f.AppSupported };
+        if (Matching(f.OsVersion, Version) is { } ov) root["os"] = new JsonObject { ["version"] = ov, ["supported"] = f.OsSupported };
+        if (Positive(f.UptimeSeconds) is { } up) root["uptimeSeconds"] = up;
         // Clamped to ten years either way, so a skew of 400,000,000 seconds is sent as
         // 315,360,000.
-        if (f.ClockSkewSeconds is { } skew) core["clockSkewSeconds"] = Math.Clamp(skew, -SkewLimit, SkewLimit);
+        if (f.ClockSkewSeconds is { } skew) root["clockSkewSeconds"] = Math.Clamp(skew, -SkewLimit, SkewLimit);
         // Sent when either figure is known. A negative value of either becomes null while the
         // object stays.
         if (f.DiskFreeBytes is not null || f.DiskTotalBytes is not null)
-            core["disk"] = new JsonObject { ["freeBytes"] = Positive(f.DiskFreeBytes), ["totalBytes"] = Positive(f.DiskTotalBytes) };
+            root["disk"] = new JsonObject { ["freeBytes"] = Positive(f.DiskFreeBytes), ["totalBytes"] = Positive(f.DiskTotalBytes) };
         // A negative or unknown count leaves the whole crashes object out.
-        if (f.CrashesLast7d is >= 0) core["crashes"] = new JsonObject { ["last7d"] = f.CrashesLast7d };
+        if (f.CrashesLast7d is >= 0) root["crashes"] = new JsonObject { ["last7d"] = f.CrashesLast7d };
 
         if (f.CheckInKnown)
-            core["checkIn"] = new JsonObject
+            root["checkIn"] = new JsonObject
             {
                 ["lastOkAt"] = f.CheckInLastOkUtc is { } ok ? Time(ok) : null,
                 ["lastErrorCode"] = Matching(f.CheckInLastErrorCode, Code),
@@ -87,7 +85,7 @@ public static class DiagnosticsSummaryBuilder
         // even if every failure code is later filtered out.
         if (f.PolicyAppliedRev is not null || f.PolicyExpectedRev is not null || f.EnforceFailures.Count > 0)
         {
-            var policy = new JsonObject
+            root["policy"] = new JsonObject
             {
                 ["appliedRev"] = f.PolicyAppliedRev is >= 0 ? f.PolicyAppliedRev : null,
                 ["expectedRev"] = f.PolicyExpectedRev is >= 0 ? f.PolicyExpectedRev : null,
@@ -95,13 +93,12 @@ public static class DiagnosticsSummaryBuilder
                     // Bounded regardless of what the feeder passed.
                     .Where(c => Code.IsMatch(c)).Distinct().Take(50).Select(c => (JsonNode)JsonValue.Create(c)!)]),
             };
-            core["policy"] = policy;
         }
 
         // Firewall and antivirus read "unknown" when out of range, but the object is only sent if
         // at least one of the three facts was supplied.
         if (f.ProtectionEnabled is not null || f.Firewall is not null || f.Antivirus is not null)
-            core["protection"] = new JsonObject
+            root["protection"] = new JsonObject
             {
                 ["enabled"] = f.ProtectionEnabled,
                 ["firewall"] = OneOf(f.Firewall, "on", "off") ?? "unknown",
@@ -109,7 +106,7 @@ public static class DiagnosticsSummaryBuilder
             };
 
         if (OneOf(f.FilterState, "active", "inactive", "unsupported") is { } fs)
-            core["filter"] = new JsonObject { ["state"] = fs };
+            root["filter"] = new JsonObject { ["state"] = fs };
 
         // An entry is kept only when both its browser and its state are allowed values, and at
         // most 16 entries are sent.
@@ -118,13 +115,13 @@ public static class DiagnosticsSummaryBuilder
                         && OneOf(e.State, "ok", "missing", "disabled") is not null)
             .Take(16).Select(e => (JsonNode)new JsonObject { ["browser"] = e.Browser, ["state"] = e.State })
             .ToArray();
-        if (extensions.Length > 0) core["extensions"] = new JsonArray(extensions);
+        if (extensions.Length > 0) root["extensions"] = new JsonArray(extensions);
 
         // Only the name is checked. Granted passes through as given, and at most 50 entries are
         // sent.
         var perms = f.Permissions.Where(p => Code.IsMatch(p.Name)).Take(50)
             .Select(p => (JsonNode)new JsonObject { ["name"] = p.Name, ["granted"] = p.Granted }).ToArray();
-        if (perms.Length > 0) core["permissions"] = new JsonArray(perms);
+        if (perms.Length > 0) root["permissions"] = new JsonArray(perms);
 
         // At most 12 recognised endpoints are sent. The ok flag passes as given, and a negative
         // latency or an unmatched error code becomes null.
@@ -136,10 +133,10 @@ public static class DiagnosticsSummaryBuilder
                 ["latencyMs"] = n.LatencyMs is >= 0 ? n.LatencyMs : null,
                 ["errorCode"] = Matching(n.ErrorCode, Code),
             }).ToArray();
-        if (network.Length > 0) core["network"] = new JsonArray(network);
+        if (network.Length > 0) root["network"] = new JsonArray(network);
 
         if (f.PostureLastOkUtc is { } posture)
-            core["posture"] = new JsonObject { ["lastOkAt"] = Time(posture) };
+            root["posture"] = new JsonObject { ["lastOkAt"] = Time(posture) };
 
         var sectionsNode = new JsonObject();
         // The walk follows SectionNames rather than the dictionary, so keys outside that list
@@ -151,8 +148,8 @@ public static class DiagnosticsSummaryBuilder
             sectionsNode[name] = state;
         }
         // Always present, even if empty, unlike the other optional parts.
-        core["sections"] = sectionsNode;
+        root["sections"] = sectionsNode;
 
-        return core;
+        return root;
     }
 }
