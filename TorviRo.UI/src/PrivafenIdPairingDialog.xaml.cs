@@ -150,7 +150,7 @@ namespace TorviRo.UI
             // false even if _result was set earlier.
             var success = dialog.ShowDialog() == true && dialog._result;
             var deviceName = success ? dialog.DeviceNameInput.Text.Trim() : null;
-            var mode = success ? dialog._mode : (PrivafenIdDeviceMode?)null;
+            var mode = success ? dialog._mode : null;
             // On failure deviceName is null although the tuple types it as non-null; callers must
             // check Success before reading it.
             return (success, deviceName!, mode);
@@ -199,10 +199,10 @@ namespace TorviRo.UI
 
         private bool IsChildNameValid =>
             _mode != PrivafenIdDeviceMode.DedicatedChild
-            || ((ReadOnlySpan<char>)ChildNameInput.Text.Trim()).Length is >= 1 and <= MaxNameLength;
+            || ChildNameInput.Text.Trim().Length is >= 1 and <= MaxNameLength;
 
         private bool IsDeviceNameValid =>
-            ((ReadOnlySpan<char>)DeviceNameInput.Text.Trim()).Length is >= 1 and <= MaxNameLength;
+            DeviceNameInput.Text.Trim().Length is >= 1 and <= MaxNameLength;
 
         private bool IsLockPinValid =>
             _mode != PrivafenIdDeviceMode.DedicatedChild

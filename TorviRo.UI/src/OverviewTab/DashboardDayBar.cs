@@ -14,7 +14,7 @@ public sealed class DashboardDayBar
     private static readonly Brush ActiveBrush = Freeze(0x39, 0xB6, 0x35);
     /// <summary>Zero-usage day — a faint translucent light tint; the day's text label still
     /// reads "0m", so it isn't visually ambiguous with a used day.</summary>
-    private static readonly Brush IdleBrush = Freeze((byte)46, 0xF6, 0xF3, 0xEB);
+    private static readonly Brush IdleBrush = Freeze(46, 0xF6, 0xF3, 0xEB);
 
     public const double MaxBarHeight = 64;
     private const double MinBarHeight = 3;
