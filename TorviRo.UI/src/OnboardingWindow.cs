@@ -628,7 +628,7 @@ public partial class OnboardingWindow : Window
     private async void OnPrivafenIdWizardFleetContinueClick(object sender, RoutedEventArgs e)
     {
         string code = FleetDigits;
-        if (_privafenIdBusy || code.Length != 6)
+        if (_privafenIdBusy || code.Length != PrivafenIdFleetJoinDialog.CodeLength)
         {
             return;
         }

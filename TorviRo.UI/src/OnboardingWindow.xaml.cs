@@ -259,7 +259,7 @@ public partial class OnboardingWindow : Window
             PrivafenIdWizardFleetConfirmPanel.Visibility = preview ? Visibility.Visible : Visibility.Collapsed;
             PrivafenIdWizardFleetCodeBox.IsEnabled = !_privafenIdBusy;
             // Only digits count toward the six, so a pasted "384-921" enables Continue.
-            PrivafenIdWizardFleetContinueButton.IsEnabled = !_privafenIdBusy && FleetDigits.Length == 6;
+            PrivafenIdWizardFleetContinueButton.IsEnabled = !_privafenIdBusy && FleetDigits.Length == PrivafenIdFleetJoinDialog.CodeLength;
             PrivafenIdWizardFleetPersonNameBox.IsEnabled = !_privafenIdBusy;
             // Joining needs either a person already named by the preview or a typed, non-blank
             // name.
