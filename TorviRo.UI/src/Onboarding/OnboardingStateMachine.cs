@@ -22,7 +22,7 @@ public sealed record PendingChildAccount(string Username, string? Password);
 public sealed record PendingPasswordReset(string Username, string NewPassword);
 
 /// <summary>
-/// The onboarding wizard's in-memory state and step machine (FR-OB-*).
+/// The onboarding wizard's in-memory state and step machine.
 /// Owns no UI and no I/O.
 /// </summary>
 public sealed partial class OnboardingStateMachine
@@ -38,7 +38,7 @@ public sealed partial class OnboardingStateMachine
         ["0000", "1111", "2222", "3333", "4444", "5555", "6666", "7777", "8888", "9999",
          "1234", "4321", "12345", "54321", "123456", "654321"];
 
-    /// <summary>The individual-device wizard's step Order (FR-OB-*).</summary>
+    /// <summary>The individual-device wizard's step Order.</summary>
     private static readonly OnboardingStep[] FullStepOrder =
     {
         OnboardingStep.Welcome,
@@ -137,7 +137,7 @@ public sealed partial class OnboardingStateMachine
     /// instance's step list; 0 when it isn't part of it.</summary>
     public int StepNumber(OnboardingStep step) => Array.IndexOf(_stepOrder, step) + 1;
 
-    /// <summary>True for a re-install/update run (FR-OB-080).</summary>
+    /// <summary>True for a re-install/update run.</summary>
     public bool IsRerun { get; }
 
     /// <summary>True for the PrivafenId-only entry point
@@ -265,7 +265,7 @@ public sealed partial class OnboardingStateMachine
             .ToList();
     }
 
-    /// <summary>True if the user skipped — applied FR-OB-015 preset, not the
+    /// <summary>True if the user skipped — applied the recommended preset, not the
     /// user's own choices.</summary>
     public bool WasSkipped { get; private set; }
 
@@ -324,11 +324,11 @@ public sealed partial class OnboardingStateMachine
     public bool AccountsLoaded { get; set; }
 
     /// <summary>True when the device has no enabled standard account available
-    /// to mark as a child — drives FR-OB-42.</summary>
+    /// to mark as a child.</summary>
     public bool AccountsNeedAttention =>
         !Accounts.Any(a => !a.IsBuiltIn && a.IsEnabled && !a.IsAdministrator);
 
-    /// <summary>The device's accounts (FR-OB-040), plus any queued for
+    /// <summary>The device's accounts, plus any queued for
     /// creation by this wizard.</summary>
     public IReadOnlyList<UserAccountInfo> Accounts { get; set; } = Array.Empty<UserAccountInfo>();
 
@@ -340,7 +340,7 @@ public sealed partial class OnboardingStateMachine
     public IReadOnlyList<BrowserExtensionCheck> BrowserExtensionChecks { get; set; } = Array.Empty<BrowserExtensionCheck>();
 
     /// <summary>The subset of <see cref="BrowserExtensionChecks"/> that isn't
-    /// protected yet (FR-OB-018/019).</summary>
+    /// protected yet.</summary>
     public IReadOnlyList<BrowserExtensionCheck> UnprotectedBrowsers =>
         BrowserExtensionChecks.Where(c => !c.IsProtected).ToList();
 
@@ -591,18 +591,18 @@ public sealed partial class OnboardingStateMachine
     }
 
     /// <summary>True when at least one marked Child account is an
-    /// administrator (FR-OB-051).</summary>
+    /// administrator.</summary>
     public bool HasAnyMarkedAdminChild =>
         Accounts.Any(a => MarkedChildUsernames.Contains(a.Username) && a.IsAdministrator);
 
-    /// <summary>True when at least one account is marked as a Child (FR-OB-042).</summary>
+    /// <summary>True when at least one account is marked as a Child.</summary>
     public bool HasAnyMarkedChild
         => MarkedChildUsernames.Count > 0;
 
     public bool ShowNoChildWarning => !HasAnyMarkedChild;
 
     /// <summary>The other non-built-in, not-Child-marked administrator
-    /// accounts on the device besides the current user — FR-OB-43's set.</summary>
+    /// accounts on the device besides the current user.</summary>
     public IReadOnlyList<UserAccountInfo> OtherAdminAccounts =>
         Accounts.Where(a => a.IsAdministrator && !a.IsCurrentUser && !a.IsBuiltIn && !IsChildMarked(a.Username)).ToList();
 
@@ -797,7 +797,7 @@ public sealed partial class OnboardingStateMachine
         CurrentStep = step;
     }
 
-    /// <summary>Applies the FR-OB-015 preset and moves on to the device/user
+    /// <summary>Applies the recommended preset and moves on to the device/user
     /// step; the steps between it and the PIN step are then skipped.</summary>
     public void Skip()
     {
