@@ -38,7 +38,7 @@ namespace TorviRo.UI
         private PrivafenIdDeviceMode? _mode;
         private bool _result;
 
-        // Set just before each programmatic close so the Window_Closing handler
+        // Set just before each programmatic close so the OnWindowClosing handler
         // below (hit only for a user-initiated window close, e.g. the window's
         // close button) can cancel an in-flight pairing code with the server.
         private bool _closingProgrammatically;

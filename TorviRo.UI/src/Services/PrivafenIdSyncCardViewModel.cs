@@ -123,7 +123,7 @@ public sealed partial class PrivafenIdSyncCardViewModel
         : "Allow this PC to send changes…";
 
     /// <summary>
-    /// The Observed wording depends on mode; any other capability, including an unconfirmed one,
+    /// The Refused wording depends on mode; any other capability, including an unconfirmed one,
     /// gets the pending text.
     /// </summary>
     private string WriteCapabilityText => State.WriteCapability switch
@@ -141,7 +141,7 @@ public sealed partial class PrivafenIdSyncCardViewModel
     };
 
     /// <summary>
-    /// True only for a shared device whose write capability is observed
+    /// True only for a shared device whose write capability is refused
     /// (receive-only).
     /// </summary>
     public bool IsSupervisedParentReadOnly =>

@@ -140,12 +140,12 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
             return;
         }
 
-        // Connecting is shown before the token is requested; every exit path below replaces it.
+        // SigningIn is shown before the token is requested; every exit path below replaces it.
         SetState(State with { Status = SyncAccountStatus.SigningIn });
 
         try
         {
-            // 1) Get a parent-session token; without one the account stays "not connected".
+            // 1) Get a parent-session token; without one the account stays "not signed in".
             var token = await _ensureSessionTokenAsync(cancellationToken).ConfigureAwait(true);
             if (token is null)
             {
@@ -216,13 +216,13 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
     /// <inheritdoc/>
     public async Task SyncNowAsync(CancellationToken cancellationToken)
     {
-        // Only NotConnected blocks a manual sync; every other status goes on to ask for a token.
+        // Only NotSignedIn blocks a manual sync; every other status goes on to ask for a token.
         if (State.Status == SyncAccountStatus.NotSignedIn)
         {
             return;
         }
 
-        // A fallback refresh that fails keeps the state from before Checking.
+        // A fallback refresh that fails keeps the state from before Syncing.
         var lastKnown = State;
         try
         {
@@ -232,7 +232,7 @@ public sealed class PrivafenIdSyncProvider : ISettingsSyncProvider
                 return;
             }
 
-            // Checking is set only after a token exists, so a null token leaves the badge
+            // Syncing is set only after a token exists, so a null token leaves the badge
             // unchanged.
             SetState(State with { Status = SyncAccountStatus.Syncing });
 
