@@ -64,7 +64,6 @@ public partial class AddLimitDialog : Window
             }
             else
             {
-                // A target that decodes to a domain is a website; anything else is an app exe.
                 var websiteDomain = WebsiteLimitTarget.TryDecode(existingRule.Target);
                 // A target that decodes to a domain is treated as a website; anything that doesn't
                 // is treated as an app exe name.
